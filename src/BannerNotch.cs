@@ -2,6 +2,8 @@ using UnityEngine;
 
 namespace TerroritySmellatory
 {
+    internal enum NotchMark { None, On, Off }
+
     /// <summary>
     /// The banner's PvP line and the title notch.
     /// </summary>

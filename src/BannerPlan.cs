@@ -3,6 +3,44 @@ using UnityEngine;
 
 namespace TerroritySmellatory
 {
+    /// <summary>What the plan is shown each frame. Time, Frozen and Blocked are the caller's to set.</summary>
+    internal struct BannerInput
+    {
+        public int Governing;
+        public bool GoverningAnnounces;
+        public bool GoverningOutranks;
+        public bool GoverningEnclosesEffective;
+        public bool GoverningInsideEffective;
+        public float Outside;
+        public bool EffectiveAnnounces;
+        /// <summary>No crossing is worked out: dead, teleporting, loading.</summary>
+        public bool Frozen;
+        /// <summary>The player cannot see a banner: a menu or window covers the screen.</summary>
+        public bool Blocked;
+        public float Time;
+    }
+
+    /// <summary>What to show this frame. Entry and Leave are territory ids, 0 for none.</summary>
+    internal struct BannerStep
+    {
+        public bool Changed;
+        public int Leave;
+        public int Entry;
+        /// <summary>True: the welcome is a plain centre line; false: the epic title.</summary>
+        public bool EntryLine;
+        public bool Stinger;
+        public int Effective;
+    }
+
+    internal struct BannerSettings
+    {
+        public bool Enabled;
+        public float Cooldown;
+        public bool Epic;
+        public bool StingerEvery;
+        public bool StingerFirst;
+    }
+
     /// <summary>
     /// Decides when the territory banner greets or says farewell.
     /// </summary>

@@ -249,7 +249,7 @@ internal static class Barrier
     private static void Enforce(Character c, Track t, Zone hit, int stopCount, bool isPlayer, bool isLocal, Vector3 p, float now)
     {
         HoldKind kind = BarrierMath.Decide(hit.Ground, hit.Pockets, t.HaveLast, t.Last, now - t.LastAt, p, 0.75f, out Vector3 to);
-        if (kind == HoldKind.Open) return;
+        if (kind == HoldKind.Free) return;
         // a resting place that another stopping zone governs is moved outside that zone too, at most three times, and the move becomes an eviction
         for (int i = 0; i < 3; i++)
         {

@@ -4,6 +4,9 @@ using UnityEngine;
 
 namespace TerroritySmellatory
 {
+    /// <summary>What the barrier does with a body: leave it, put it back, or move it out.</summary>
+    internal enum HoldKind { Free, Hold, Evict }
+
     /// <summary>
     /// Pure geometry and pacing for the barrier - no game objects are created. A barrier is
     /// recomputed from the territories' footprints rather than stored as objects.
@@ -187,12 +190,12 @@ namespace TerroritySmellatory
             var c = new Vector3(p.x - s.CenterX, 0f, p.z - s.CenterZ);
             // A circle looks the same at any yaw, so the rotation is skipped. The negative yaw
             // undoes the shape's turn.
-            return s.Kind == TerritoryShape.ShapeKind.Circle ? c : Quaternion.Euler(0f, -s.Yaw, 0f) * c;
+            return s.Kind == TerritoryShapeKind.Circle ? c : Quaternion.Euler(0f, -s.Yaw, 0f) * c;
         }
 
         private static Vector3 ToWorld(TerritoryShape s, Vector3 local, float y)
         {
-            Vector3 w = s.Kind == TerritoryShape.ShapeKind.Circle ? local : Quaternion.Euler(0f, s.Yaw, 0f) * local;
+            Vector3 w = s.Kind == TerritoryShapeKind.Circle ? local : Quaternion.Euler(0f, s.Yaw, 0f) * local;
             return new Vector3(s.CenterX + w.x, y, s.CenterZ + w.z);
         }
 
@@ -237,7 +240,7 @@ namespace TerroritySmellatory
                 Vector3 local = ToLocal(s, p);
                 float t0, t1;
 
-                if (s.Kind == TerritoryShape.ShapeKind.Circle)
+                if (s.Kind == TerritoryShapeKind.Circle)
                 {
                     // This quadratic assumes (dx, dz) has unit length. Every caller passes a
                     // cos/sin pair or a normalised vector.
@@ -368,7 +371,7 @@ namespace TerroritySmellatory
                     continue;
                 }
 
-                if (s.Kind == TerritoryShape.ShapeKind.Circle)
+                if (s.Kind == TerritoryShapeKind.Circle)
                 {
                     float ux = p.x - s.CenterX;
                     float uz = p.z - s.CenterZ;
@@ -589,7 +592,7 @@ namespace TerroritySmellatory
             Vector3 b = ToLocal(s, to);
             float vx = b.x - a.x, vz = b.z - a.z;
 
-            if (s.Kind == TerritoryShape.ShapeKind.Circle)
+            if (s.Kind == TerritoryShapeKind.Circle)
             {
                 // |a + t*v| = r, earliest t in [0,1]; the source is outside, so the smaller root is it.
                 // A source already inside takes t = 0 and the normal is taken at the source instead.
@@ -739,7 +742,7 @@ namespace TerroritySmellatory
                 float d;
                 Vector3 e, n;
 
-                if (s.Kind == TerritoryShape.ShapeKind.Circle)
+                if (s.Kind == TerritoryShapeKind.Circle)
                 {
                     float lm = Mathf.Sqrt(l.x * l.x + l.z * l.z);
                     d = lm - s.HalfX;
@@ -776,7 +779,7 @@ namespace TerroritySmellatory
                 {
                     best = d;
                     Vector3 we = ToWorld(s, e, p.y);
-                    Vector3 wn = s.Kind == TerritoryShape.ShapeKind.Circle ? n : Quaternion.Euler(0f, s.Yaw, 0f) * n;
+                    Vector3 wn = s.Kind == TerritoryShapeKind.Circle ? n : Quaternion.Euler(0f, s.Yaw, 0f) * n;
                     edge = we;
                     outward = new Vector3(wn.x, 0f, wn.z);
                     distance = d;

@@ -3,6 +3,8 @@ using UnityEngine;
 
 namespace TerroritySmellatory
 {
+    internal enum BorderMode { Off, PanelOnly, PanelOrBuilding, Always }
+
     /// <summary>
     /// Draws the zone border where the local player is -- the very outline a
     /// Ward uses (the game's ground projector), recoloured per territory.

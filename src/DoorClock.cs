@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace TerroritySmellatory;
 
+internal enum DoorStage { Ignore, Counting, Due }
+
 // How long each open door has stayed open. A door that closed is forgotten the
 // instant it closes; one that was destroyed waits until the next scan no longer
 // sees it.

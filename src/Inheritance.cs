@@ -529,7 +529,7 @@ namespace TerroritySmellatory
             if (t == null || t.ParentId <= 0) return own;
 
             foreach (TerritoryFlags rule in Enum.GetValues(typeof(TerritoryFlags)))
-                if (rule != TerritoryFlags.None && !t.Follows(rule))
+                if (TerritoryJson.IsOneRule(rule) && !t.Follows(rule))
                     own.Add(RuleLabel(rule));
 
             // Single groups are listed by hand, so None and All do not show up as entries.

@@ -170,8 +170,13 @@ internal static class Sanctuary
 [HarmonyPatch(typeof(ObjectDB), "Awake")]
 internal static class ObjectDBAwakePatch
 {
-    // Postfix, so the effect is added after vanilla Awake has set the database up.
-    private static void Postfix(ObjectDB __instance) => Sanctuary.RegisterIn(__instance);
+    // Postfix, so the effect is added after vanilla Awake has set the database up. The guards'
+    // weapon is an item, so they are armed here too, now that the items are there.
+    private static void Postfix(ObjectDB __instance)
+    {
+        Sanctuary.RegisterIn(__instance);
+        Guards.ArmPrefabs();
+    }
 }
 
 /// <summary>
@@ -181,5 +186,9 @@ internal static class ObjectDBAwakePatch
 [HarmonyPatch(typeof(ObjectDB), "CopyOtherDB")]
 internal static class ObjectDBCopyPatch
 {
-    private static void Postfix(ObjectDB __instance) => Sanctuary.RegisterIn(__instance);
+    private static void Postfix(ObjectDB __instance)
+    {
+        Sanctuary.RegisterIn(__instance);
+        Guards.ArmPrefabs();
+    }
 }

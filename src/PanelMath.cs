@@ -54,8 +54,8 @@ namespace TerroritySmellatory
             if (a.IsEmpty || b.IsEmpty) return float.MaxValue;
             // HalfX is taken as the circle's radius: the other part's distance from the centre,
             // less the radius.
-            if (a.Kind == TerritoryForm.Circle) return Signed(b, a.CenterX, a.CenterZ) - a.HalfX; // exact when both are circles
-            if (b.Kind == TerritoryForm.Circle) return Signed(a, b.CenterX, b.CenterZ) - b.HalfX;
+            if (a.Kind == TerritoryShapeKind.Circle) return Signed(b, a.CenterX, a.CenterZ) - a.HalfX; // exact when both are circles
+            if (b.Kind == TerritoryShapeKind.Circle) return Signed(a, b.CenterX, b.CenterZ) - b.HalfX;
             return BoxGap(a, b); // both boxes: exact, never overestimating the separation
         }
 
@@ -65,7 +65,7 @@ namespace TerroritySmellatory
         {
             float dx = x - s.CenterX;
             float dz = z - s.CenterZ;
-            if (s.Kind == TerritoryForm.Circle) return Mathf.Sqrt(dx * dx + dz * dz) - s.HalfX;
+            if (s.Kind == TerritoryShapeKind.Circle) return Mathf.Sqrt(dx * dx + dz * dz) - s.HalfX;
             // Turned back by the box's own yaw so its sides line up with x and z.
             Vector3 local = Quaternion.Euler(0f, -s.Yaw, 0f) * new Vector3(dx, 0f, dz);
             float outX = Mathf.Abs(local.x) - s.HalfX;

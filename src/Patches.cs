@@ -94,7 +94,7 @@ namespace TerroritySmellatory
             {
                 return;
             }
-            var protection = TerritoryFlags.InventoryProtect;
+            var protection = TerritoryFlags.AccessProtect;
             // A build call or ward check is judged on build rights. Anything else, such as opening
             // a container, is judged on inventory rights.
             if (BuildScope.Active || wardCheck)

@@ -97,8 +97,8 @@ namespace TerroritySmellatory
         private void OnDestroy()
         {
             MapBiomeLabel.Release();
-            // UnpatchSelf removes only the patches registered under this Guid.
-            _harmony?.UnpatchSelf();
+            // UnpatchAll given this Guid removes only the patches registered under it.
+            _harmony?.UnpatchAll(Guid);
         }
 
         private static void Guarded(string what, Action action)

@@ -3,6 +3,22 @@ using System.Collections.Generic;
 
 namespace TerroritySmellatory
 {
+    /// <summary>Request kinds. They go on the wire as int, so each keeps its number.</summary>
+    internal enum RequestOp
+    {
+        Create = 1,
+        Update = 2,
+        Reshape = 3,
+        Delete = 4,
+        DeleteTree = 5,
+        Reload = 6,
+        Refresh = 7,
+        Combine = 8,
+        AddPart = 9,
+        RemovePart = 10,
+        SplitPart = 11
+    }
+
     /// <summary>
     /// The wire format, and nothing else - package building over ZPackage.
     /// </summary>

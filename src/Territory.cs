@@ -6,6 +6,58 @@ using UnityEngine;
 namespace TerroritySmellatory
 {
     /// <summary>
+    /// A territory's rules, one bit each in the low 16 bits: Sanitize and the follow masks keep
+    /// those alone. The names are the world file's words for them.
+    /// </summary>
+    [Flags]
+    public enum TerritoryFlags : int
+    {
+        None = 0,
+        BuildProtect = 1 << 0,
+        AccessProtect = 1 << 1,
+        HarvestProtect = 1 << 2,
+        StructureProtect = 1 << 3,
+        NoMonsterSpawns = 1 << 4,
+        NoRaids = 1 << 5,
+        NoSkillLoss = 1 << 6,
+        Sanctuary = 1 << 7,
+        Announce = 1 << 8,
+        ShowOnMap = 1 << 9,
+        ShowBorder = 1 << 10,
+        RunicBarrier = 1 << 11,
+        BarrierKeepsOutVisitors = 1 << 12,
+        AutoCloseDoors = 1 << 13,
+        MapNameOnly = 1 << 14,
+        Guards = 1 << 15,
+
+        /// <summary>The panel's "Protection" section, and a top territory's rules when its file names none.</summary>
+        Protection = BuildProtect | AccessProtect | HarvestProtect
+    }
+
+    /// <summary>The groups of settings a sub-territory can take from its parent.</summary>
+    [Flags]
+    public enum TerritoryFollow : int
+    {
+        None = 0,
+        PvP = 1 << 0,
+        Priority = 1 << 1,
+        People = 1 << 2,
+        SanctuaryValues = 1 << 3,
+        EnterText = 1 << 4,
+        LeaveText = 1 << 5,
+        Color = 1 << 6,
+        All = PvP | Priority | People | SanctuaryValues | EnterText | LeaveText | Color
+    }
+
+    /// <summary>Unchanged leaves PvP to each player's own choice.</summary>
+    public enum PvPRule : int
+    {
+        Unchanged = 0,
+        ForcedOff = 1,
+        ForcedOn = 2
+    }
+
+    /// <summary>
     /// One claimed zone - a circle or a rectangle on the ground - with its members and its rules.
     /// </summary>
     public sealed class Territory

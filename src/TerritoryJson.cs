@@ -217,11 +217,11 @@ namespace TerroritySmellatory
             if (!under || t.FollowFlags == TerritoryFlags.None)
             {
                 JArray names = new JArray();
-                // Enum.GetValues yields every named member, Protection included, so a combined
-                // name can appear in the list. Reading ORs it in just the same.
+                // Enum.GetValues yields every named member, Protection included. A combined name
+                // is skipped: Has is true when any one of its bits is on, and reading ORs in all.
                 foreach (TerritoryFlags flag in Enum.GetValues(typeof(TerritoryFlags)))
                 {
-                    if (flag != TerritoryFlags.None && t.Has(flag))
+                    if (IsOneRule(flag) && t.Has(flag))
                     {
                         names.Add(flag.ToString());
                     }
@@ -237,7 +237,7 @@ namespace TerroritySmellatory
                 // A rule it follows is not written.
                 foreach (TerritoryFlags flag in Enum.GetValues(typeof(TerritoryFlags)))
                 {
-                    if (flag != TerritoryFlags.None && !t.Follows(flag))
+                    if (IsOneRule(flag) && !t.Follows(flag))
                     {
                         rules[flag.ToString()] = t.Has(flag);
                     }
@@ -618,6 +618,13 @@ namespace TerroritySmellatory
                 return;
             }
             throw new FormatException($"{where}: 'flags' ({path}.flags) must be a list of rule names or an object of name: true/false, not {token.Type}");
+        }
+
+        /// <summary>A single rule: one bit, not None and not a combination such as Protection.</summary>
+        internal static bool IsOneRule(TerritoryFlags flag)
+        {
+            int bits = (int)flag;
+            return bits != 0 && (bits & (bits - 1)) == 0;
         }
 
         private static void RequireFinite(float value, string where, string key)

@@ -3,6 +3,13 @@ using UnityEngine;
 
 namespace TerroritySmellatory;
 
+public enum TerritoryShapeKind : int
+{
+    Circle = 0,
+    Square = 1,
+    Rectangle = 2
+}
+
 /// <summary>
 /// The footprint of one zone on the ground.
 /// </summary>

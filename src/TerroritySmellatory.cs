@@ -8,6 +8,10 @@ using UnityEngine;
 
 namespace TerroritySmellatory
 {
+    internal enum BannerStyle { Epic, Simple }
+
+    internal enum StingerMode { FirstEntry, EveryEntry, Off }
+
     // =====================================================================
     // Configuration.
     //
