@@ -250,15 +250,13 @@ internal static class Barrier
     {
         HoldKind kind = BarrierMath.Decide(hit.Ground, hit.Pockets, t.HaveLast, t.Last, now - t.LastAt, p, 0.75f, out Vector3 to);
         if (kind == HoldKind.Free) return;
-        // a resting place that another stopping zone governs is moved outside that zone too, at most three times, and the move becomes an eviction
-        for (int i = 0; i < 3; i++)
+        // a resting place that another stopping zone governs is moved outside every stopping zone at once (one zone at a time can hand it back and forth between two that overlap), and the move becomes an eviction
+        for (int k = 0; k < stopCount; k++)
         {
-            Zone bad = null;
-            for (int k = 0; k < stopCount; k++)
-                if (_stop[k].Governs(to)) { bad = _stop[k]; break; }
-            if (bad == null) break;
-            to = BarrierMath.NearestOutside(bad.Ground, to, 0.75f);
+            if (!_stop[k].Governs(to)) continue;
+            to = BarrierMath.NearestOutside(StopGround(stopCount), p, 0.75f);
             kind = HoldKind.Evict;
+            break;
         }
         // Only evictions need a new height. A hold returns to a spot that was recorded as outside.
         if (kind == HoldKind.Evict) to = Settle(to, c.IsFlying(), isPlayer);
@@ -288,6 +286,15 @@ internal static class Barrier
         float strength = kind == HoldKind.Hold ? Mathf.Max(BarrierMath.Strength(inward), 0.2f) : EvictStrength;
         if (BarrierMath.FlareDue(ref t.NextFlare, now)) Flare(c, edge, outward, strength);
         if (isLocal) Say(hit, kind == HoldKind.Evict, now);
+    }
+
+    // every stopping zone's footprint as one ground: a spot outside it is outside them all
+    private static TerritoryGround StopGround(int stopCount)
+    {
+        var parts = new List<TerritoryShape>();
+        for (int k = 0; k < stopCount; k++)
+            for (int i = 0; i < _stop[k].Ground.Count; i++) parts.Add(_stop[k].Ground[i]);
+        return new TerritoryGround(parts[0], parts.GetRange(1, parts.Count - 1));
     }
 
     private static Vector3 Settle(Vector3 to, bool flying, bool probeFloor)

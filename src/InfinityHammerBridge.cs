@@ -730,7 +730,7 @@ namespace TerroritySmellatory
         /// <summary>
         /// Hammer placements are a circle or rectangle, yawed.
         ///   terr_place x=0 z=0 y=12 r=30            -> circle, radius 30, at height 12
-        ///   terr_place x=0 z=0 y=12 w=20 d=10 a=45  -> rectangle 20 x 10, yawed 45 degrees
+        ///   terr_place x=0 z=0 y=12 w=20 d=10 a=45  -> rectangle 40 x 20 (w and d are half-extents), yawed 45 degrees
         /// A missing or invalid radius and width falls back to a circle of the default radius.
         /// </summary>
         internal static bool TryParse(string[] args, float fallbackY, float defaultRadius,

@@ -137,6 +137,14 @@ namespace TerroritySmellatory
             return t;
         }
 
+        // A territory's colour halfway towards white, so its name reads on the map.
+        internal static Color32 Readable(Color32 color)
+        {
+            var c = (Color)color;
+            // For example, a colour of (0.2, 0.4, 0.8) becomes (0.6, 0.7, 0.9).
+            return (Color32)new Color(Mathf.Lerp(c.r, 1f, 0.5f), Mathf.Lerp(c.g, 1f, 0.5f), Mathf.Lerp(c.b, 1f, 0.5f));
+        }
+
         static string TextFor(Territory t, TMP_Text label)
         {
             // The text is rebuilt only when the territory object or its revision changes.
@@ -144,10 +152,7 @@ namespace TerroritySmellatory
             {
                 _textFor = t; _textRevision = t.Revision;
 
-                // Halfway towards white, so the name reads on the map.
-                var c     = (Color)t.Color;
-                // For example, a colour of (0.2, 0.4, 0.8) becomes (0.6, 0.7, 0.9).
-                var bright = (Color32)new Color(Mathf.Lerp(c.r, 1f, 0.5f), Mathf.Lerp(c.g, 1f, 0.5f), Mathf.Lerp(c.b, 1f, 0.5f));
+                var bright = Readable(t.Color);
 
                 // Fitted to the label's width through TMP's own measure.
                 string fitted = NameFit.Fit(t.DisplayName, label.rectTransform.rect.width,

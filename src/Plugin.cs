@@ -43,13 +43,16 @@ namespace TerroritySmellatory
 
         /// <summary>
         /// Returns the number of classes that failed, not the number bound. Every type in the
-        /// assembly is tried, and types without patch attributes patch nothing.
+        /// assembly is looked at, and only those with patch attributes are bound.
         /// </summary>
         private int PatchIsolated()
         {
             var bound = 0;
             foreach (var type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly()))
             {
+                // Harmony runs a static Prepare of any class it is given, so a helper's own Prepare
+                // (UnionOutlineGeometry) would fail it; only classes marked as patches are bound.
+                if (!type.IsDefined(typeof(HarmonyPatch), false)) continue;
                 try
                 {
                     var done = _harmony.CreateClassProcessor(type).Patch();
@@ -84,6 +87,13 @@ namespace TerroritySmellatory
             Guarded("panel", TerritoryPanel.Tick);
         }
 
+        // The maps are drawn after every Update, so the drawing follows the part of the map the
+        // game's own Update moved into view this frame instead of trailing it by one.
+        private void LateUpdate()
+        {
+            Guarded("map", MapAreas.Tick);
+        }
+
         private static void BarrierTick()
         {
             Barrier.Tick(Time.deltaTime);
@@ -97,6 +107,7 @@ namespace TerroritySmellatory
         private void OnDestroy()
         {
             MapBiomeLabel.Release();
+            MapAreas.HideAll();
             // UnpatchAll given this Guid removes only the patches registered under it.
             _harmony?.UnpatchAll(Guid);
         }

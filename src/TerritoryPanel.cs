@@ -841,10 +841,13 @@ namespace TerroritySmellatory
             DrawEditingBanner();
 
             GUILayout.Label("Name", _key);
+            // The hint goes by the name as it stood before this pass's typing, so every pass draws
+            // as many controls as its Layout pass did.
+            bool unnamed = Territory.CleanName(t.Name, 48, false).Length == 0;
             // The field and CleanName both cap the name at 48 characters, and the name is cleaned
             // on every pass.
             t.Name = Territory.CleanName(GUILayout.TextField(t.Name ?? "", 48, _field), 48, false);
-            if (string.IsNullOrEmpty(t.Name))
+            if (unnamed)
             {
                 // An edited territory gets a blank line in place of the hint, so the rows below
                 // sit where they do for a draft.

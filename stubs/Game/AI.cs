@@ -1,6 +1,8 @@
 // Stand-in for the game's creature brains, BaseAI and MonsterAI: only what this plug-in calls, written from
-// its calls. The brain walks its body straight at a point (no path finding); a MonsterAI with a target
-// walks at it, and otherwise idles near its spawn point.
+// its calls. The brain walks its body straight at a point (no path finding), in the fixed step before the
+// frame's Update as the game's physics moves bodies, its Rigidbody's velocity set to the walk; a MonsterAI
+// takes the nearest enemy in sight as its target, walks at it and strikes it in reach, and otherwise idles near
+// its spawn point.
 using System;
 using UnityEngine;
 
@@ -16,6 +18,8 @@ public class BaseAI : MonoBehaviour
     [NonSerialized] protected float m_randomMoveTimer;
     [NonSerialized] protected Vector3 m_randomMoveTarget;
     [NonSerialized] protected bool m_moving;
+    // The host's handle: a spot the brain walks to and stays at, before anything else it would do.
+    public Vector3? StandInWalkTo;
 
     protected virtual void Awake()
     {
@@ -27,17 +31,24 @@ public class BaseAI : MonoBehaviour
         m_randomMoveTarget = m_spawnPoint;
     }
 
-    protected virtual void Update()
+    protected virtual void FixedUpdate()
     {
         if (m_character != null && m_character.IsDead()) return;
         if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
-        UpdateAI(Time.deltaTime);
+        if (StandInWalkTo.HasValue) MoveTo(Time.deltaTime, StandInWalkTo.Value, 0.5f, false);
+        else UpdateAI(Time.deltaTime);
     }
 
     protected virtual void UpdateAI(float dt) => IdleMovement(dt);
 
     public bool IsAlerted() => m_alerted;
-    public virtual void SetAlerted(bool alert) => m_alerted = alert;
+
+    // The owner keeps the alert in the object's record too, where other machines (the server) read it.
+    public virtual void SetAlerted(bool alert)
+    {
+        m_alerted = alert;
+        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_alert, alert);
+    }
     public bool IsMoving() => m_moving;
 
     // Wanders to a random spot within m_randomMoveRange of the spawn point every m_randomMoveInterval seconds.
@@ -65,12 +76,17 @@ public class BaseAI : MonoBehaviour
         float step = Mathf.Min(speed * dt, left);
         Vector3 dir = d / left;
         transform.position = pos + dir * step;
+        if (m_character != null && m_character.m_body != null) m_character.m_body.linearVelocity = dir * speed;
         if (m_character != null) m_character.SetLookDir(dir);
         m_moving = true;
         return false;
     }
 
-    public void StopMoving() => m_moving = false;
+    public void StopMoving()
+    {
+        m_moving = false;
+        if (m_character != null && m_character.m_body != null) m_character.m_body.linearVelocity = Vector3.zero;
+    }
 
     // Sides: the players' (players, their creatures, tamed ones), the Dvergr, animals, and monsters (bosses too).
     public static bool IsEnemy(Character a, Character b)
@@ -111,27 +127,66 @@ public class MonsterAI : BaseAI
     public bool m_beenAtLastPos;
     public float m_timeSinceSensedTargetCreature;
 
-    public override void SetAlerted(bool alert) => m_alerted = alert;
+    // The host's handles: how far it sees an enemy, and the damage of one strike (0: it never strikes), once a second.
+    public float StandInSight = 20f;
+    public float StandInStrikeDamage;
+    [NonSerialized] float m_strikeTimer;
+    [NonSerialized] bool m_struck;
+
+    public override void SetAlerted(bool alert) => base.SetAlerted(alert);
 
     public Character GetTargetCreature() => m_targetCreature;
 
-    // Chases its target creature (m_maxChaseDistance 0 means no limit), else idles.
+    // Takes the nearest enemy in sight as its target and is alerted (calm again once it has none); forgets a
+    // target it has not seen for 10 s; chases its target creature (m_maxChaseDistance 0 means no limit), striking
+    // it once a second while in reach; else idles.
     protected override void UpdateAI(float dt)
     {
         m_timeSinceSensedTargetCreature += dt;
         Character target = m_targetCreature;
-        if (target != null && target.IsDead()) m_targetCreature = target = null;
+        if (target != null && !target.IsDead() && Vector3.Distance(target.transform.position, transform.position) <= StandInSight)
+            m_timeSinceSensedTargetCreature = 0f;
+        if (target != null && (target.IsDead() || m_timeSinceSensedTargetCreature > 10f))
+            m_targetCreature = target = null;
+        if (target == null) m_targetCreature = target = NearestEnemy();
+        if (target != null && !m_alerted) SetAlerted(true);
+        else if (target == null && m_alerted) SetAlerted(false);
+        if (m_struck && m_character != null) m_character.StandInAttacking = m_struck = false;
         if (target != null)
         {
             m_lastKnownTargetPos = target.transform.position;
             bool tooFar = m_maxChaseDistance > 0f && Vector3.Distance(m_lastKnownTargetPos, m_spawnPoint) > m_maxChaseDistance;
             if (!tooFar)
             {
-                MoveTo(dt, m_lastKnownTargetPos, (m_character != null ? m_character.GetRadius() : 0.5f) + target.GetRadius() + 0.5f, true);
+                bool inReach = MoveTo(dt, m_lastKnownTargetPos, (m_character != null ? m_character.GetRadius() : 0.5f) + target.GetRadius() + 0.5f, true);
+                m_strikeTimer += dt;
+                if (inReach && StandInStrikeDamage > 0f && m_strikeTimer >= 1f)
+                {
+                    m_strikeTimer = 0f;
+                    if (m_character != null) m_character.StandInAttacking = m_struck = true;
+                    var hit = new HitData();
+                    hit.m_damage.m_damage = StandInStrikeDamage;
+                    hit.m_point = m_lastKnownTargetPos;
+                    hit.SetAttacker(m_character);
+                    target.Damage(hit);
+                }
                 return;
             }
         }
         IdleMovement(dt);
+    }
+
+    Character NearestEnemy()
+    {
+        Character best = null;
+        float bestD = StandInSight;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (c == null || c.IsDead() || !IsEnemy(m_character, c)) continue;
+            float d = Vector3.Distance(c.transform.position, transform.position);
+            if (d <= bestD) { best = c; bestD = d; }
+        }
+        return best;
     }
 }
 

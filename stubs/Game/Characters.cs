@@ -273,16 +273,20 @@ public class Player : Humanoid
         SetHealth(m_health);
     }
 
-    // The ghost of the piece being placed: it is valid where the wards let the player build.
+    // The ghost of the piece being placed: it is valid where the wards let the player build, and a ward's
+    // only where its area reaches into no foreign ward's.
     private void UpdatePlacementGhost(bool flashGuardStone)
     {
+        PrivateArea ward = StandInPlacementPrefab != null ? StandInPlacementPrefab.GetComponent<PrivateArea>() : null;
         StandInPlacementValid = StandInPlaceMode && StandInPlacementPrefab != null
-            && PrivateArea.CheckAccess(StandInPlacementPoint, 0f, flashGuardStone, false);
+            && PrivateArea.CheckAccess(StandInPlacementPoint, 0f, flashGuardStone, false)
+            && (ward == null || PrivateArea.CheckAccess(StandInPlacementPoint, ward.m_radius, flashGuardStone, true));
     }
 
     // Places a piece the way a click in place mode does: the ghost is updated, then the piece is built if valid.
     public GameObject StandInPlacePiece(GameObject prefab, Vector3 point, Quaternion rotation)
     {
+        if (!TakeInput()) return null;
         StandInPlaceMode = true;
         StandInPlacementPrefab = prefab;
         StandInPlacementPoint = point;
@@ -316,8 +320,33 @@ public class Player : Humanoid
         return wear != null && wear.Repair();
     }
 
-    public bool StandInRemovePiece(Piece piece) { StandInHoveringPiece = piece; return RemovePiece(); }
-    public bool StandInRepair(Piece piece) { StandInHoveringPiece = piece; return Repair(m_rightItem); }
+    public bool StandInRemovePiece(Piece piece) { StandInHoveringPiece = piece; return TakeInput() && RemovePiece(); }
+    public bool StandInRepair(Piece piece) { StandInHoveringPiece = piece; return TakeInput() && Repair(m_rightItem); }
+
+    // The player's own input (clicks, the use key, a swing): none is taken while a window is up.
+    private bool TakeInput() =>
+        (Chat.instance == null || !Chat.instance.HasFocus()) && !Console.IsVisible() && !TextInput.IsVisible()
+        && !StoreGui.IsVisible() && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen();
+
+    public bool StandInTakesInput() => TakeInput();
+
+    // The use key on an object: its Interactable (a door, a chest, a pickable) is used.
+    public bool StandInInteract(GameObject go, bool hold = false)
+    {
+        Interactable target = go != null ? go.GetComponent<Interactable>() : null;
+        return target != null && TakeInput() && !IsDead() && target.Interact(this, hold, false);
+    }
+
+    // A swing of a weapon or tool: it lands on the target (a piece) or, with none, on the ground at point.
+    public bool StandInAttack(ItemDrop.ItemData weapon, GameObject target, Vector3 point)
+    {
+        if (weapon == null || !TakeInput() || IsDead()) return false;
+        Attack attack = new Attack { m_character = this, m_weapon = weapon, m_spawnOnHitTerrain = weapon.m_shared.m_attack?.m_spawnOnHitTerrain };
+        StandInAttacking = true;
+        bool landed = attack.StandInHit(target, point);
+        StandInAttacking = false;
+        return landed;
+    }
 }
 
 [Serializable]

@@ -100,27 +100,18 @@ public class TextInput : MonoBehaviour
     public static bool IsVisible() => StandInVisible;
 }
 
-// The game's input layer. The host presses a key between frames: it is down in the first frame that asks for it,
-// the current one or the next, and not after that.
+// The game's input layer. A key the host presses between frames is one press, as in the game: it joins the
+// player's input queue (GUIStandIn.PressKey, one input a frame), and in the frame it is taken it is down here,
+// in Update, and reaches OnGUI as that frame's KeyDown event; not after that. GUIStandIn.Reset forgets it.
 public static class ZInput
 {
-    private sealed class Press { public int At; public int Seen = -1; }
-    private static readonly Dictionary<KeyCode, Press> s_pressed = new Dictionary<KeyCode, Press>();
     private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
 
-    public static void StandInPress(KeyCode key) => s_pressed[key] = new Press { At = Time.frameCount };
+    public static void StandInPress(KeyCode key) => GUIStandIn.PressKey(key);
     public static void StandInHold(KeyCode key, bool held) { if (held) s_held.Add(key); else s_held.Remove(key); }
-    public static void StandInReset() { s_pressed.Clear(); s_held.Clear(); }
+    public static void StandInReset() => s_held.Clear();
 
-    public static bool GetKeyDown(KeyCode key)
-    {
-        if (!s_pressed.TryGetValue(key, out Press press)) return false;
-        int now = Time.frameCount;
-        if (press.Seen == now) return true;
-        if (press.Seen < 0 && now <= press.At + 1) { press.Seen = now; return true; }
-        s_pressed.Remove(key);
-        return false;
-    }
+    public static bool GetKeyDown(KeyCode key) => GUIStandIn.KeyDownThisFrame(key);
 
     public static bool GetKey(KeyCode key) => s_held.Contains(key) || GetKeyDown(key);
 }

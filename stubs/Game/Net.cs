@@ -132,13 +132,13 @@ public partial class ZNet : MonoBehaviour
         return peer;
     }
 
-    // The introduction each end sends first ("PeerInfo"): who it is and, from the server, the world.
+    // The introduction each end sends first ("PeerInfo"): who it is, from the server the world, and its mods' versions.
     public static ZPackage StandInPeerInfo(long uid, string playerName, long playerID, ZDOID characterID, Vector3 refPos,
-        string worldName = "", long worldUid = 0)
+        string worldName = "", long worldUid = 0, string versions = "")
     {
         var pkg = new ZPackage();
         pkg.Write(uid); pkg.Write(playerName ?? ""); pkg.Write(playerID); pkg.Write(characterID); pkg.Write(refPos);
-        pkg.Write(worldName ?? ""); pkg.Write(worldUid);
+        pkg.Write(worldName ?? ""); pkg.Write(worldUid); pkg.Write(versions ?? "");
         return pkg;
     }
 
@@ -161,11 +161,13 @@ public partial class ZNet : MonoBehaviour
             m_worldName = m_options.WorldName ?? "";
             m_worldUid = m_options.WorldUid != 0 ? m_options.WorldUid : ((long)m_worldName.GetStableHashCode() << 16) ^ 0x5EED;
             m_world = new World(m_worldName, m_worldUid);
+            ServerSync.ConfigSync.SourceChanged += StandInSendConfigs;
         }
     }
 
     void OnDestroy()
     {
+        StandInLeave();
         foreach (var peer in m_peers.ToArray()) Disconnect(peer);
         ZDOMan.instance?.Shutdown();
         ZRoutedRpc.instance = null;
@@ -177,6 +179,7 @@ public partial class ZNet : MonoBehaviour
     public void Update()
     {
         float dt = Time.deltaTime;
+        StandInAcceptPending();
         UpdateLocalPlayer();
         foreach (var peer in m_peers.ToArray())
         {
@@ -215,6 +218,7 @@ public partial class ZNet : MonoBehaviour
         }
         ZDOMan.instance.AddPeer(peer);
         ZRoutedRpc.instance.AddPeer(peer);
+        StandInRegister(peer);
         if (!m_isServer) SendPeerInfo(peer);
     }
 
@@ -223,7 +227,7 @@ public partial class ZNet : MonoBehaviour
         PlayerProfile profile = Game.instance != null ? Game.instance.GetPlayerProfile() : null;
         peer.m_rpc.Invoke("PeerInfo", StandInPeerInfo(ZDOMan.GetSessionID(), profile?.GetName() ?? "",
             profile?.GetPlayerID() ?? 0L, m_characterID, m_referencePosition,
-            m_isServer ? m_worldName : "", m_isServer ? m_worldUid : 0L));
+            m_isServer ? m_worldName : "", m_isServer ? m_worldUid : 0L, ServerSync.ConfigSync.Versions()));
     }
 
     void RPC_PeerInfo(ZNetPeer peer, ZPackage pkg)
@@ -235,7 +239,8 @@ public partial class ZNet : MonoBehaviour
         peer.m_refPos = pkg.ReadVector3();
         string world = pkg.ReadString();
         long worldUid = pkg.ReadLong();
-        if (m_isServer) SendPeerInfo(peer);
+        string versions = pkg.ReadString();
+        if (m_isServer) StandInAdmit(peer, versions);
         else { m_worldName = world; m_worldUid = worldUid; }
     }
 
@@ -245,6 +250,7 @@ public partial class ZNet : MonoBehaviour
         ZDOMan.instance?.RemovePeer(peer);
         ZRoutedRpc.instance?.RemovePeer(peer);
         peer.m_socket?.Close();
+        StandInPeerGone(peer);
     }
 
     // ---- what the plug-in asks ----

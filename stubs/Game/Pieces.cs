@@ -196,12 +196,16 @@ public class CircleProjector : MonoBehaviour
     public LayerMask m_mask;
 }
 
+// A sound effect: it plays once as its object first updates; StandInPlayed counts every play so far.
 public class ZSFX : MonoBehaviour
 {
+    public static int StandInPlayed;
     public float m_minVol = 1f;
     public float m_maxVol = 1f;
     public string m_closedCaptionToken = "";
     public string m_secondaryCaptionToken = "";
+
+    void Start() => StandInPlayed++;
 }
 
 public class CharacterDrop : MonoBehaviour { }
@@ -214,7 +218,12 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         [Serializable]
-        public class SharedData { public string m_name = ""; }
+        public class SharedData
+        {
+            public string m_name = "";
+            public HitData.DamageTypes m_damages;
+            public Attack m_attack = new Attack();   // its swing (a tool's reshapes the ground: m_spawnOnHitTerrain)
+        }
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
         public GameObject m_dropPrefab;
@@ -261,7 +270,21 @@ public class ObjectDB : MonoBehaviour
 public class Attack
 {
     public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
     public GameObject m_spawnOnHitTerrain;
+
+    // The swing lands: a piece takes the weapon's damage; the ground (no target) gets the terrain op, if any.
+    public bool StandInHit(GameObject target, Vector3 point)
+    {
+        if (target == null) return SpawnOnHitTerrain(point, m_spawnOnHitTerrain) != null;
+        WearNTear wear = target.GetComponent<WearNTear>();
+        if (wear == null) return false;
+        HitData hit = new HitData { m_point = point };
+        if (m_weapon != null) hit.m_damage = m_weapon.m_shared.m_damages;
+        hit.SetAttacker(m_character);
+        wear.Damage(hit);
+        return true;
+    }
 
     public GameObject SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab)
     {

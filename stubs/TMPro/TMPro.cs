@@ -1,6 +1,6 @@
-// Stand-in for TextMesh Pro's text components (TMPro): TMP_Text and TextMeshProUGUI. They hold
-// their text and measure it plainly: a visible character is half a font size wide (rich-text
-// tags take no room), a line 1.2 font sizes high.
+// Stand-in for TextMesh Pro's text components (TMPro): TMP_Text and TextMeshProUGUI, with the font
+// asset and alignment they carry. They hold their text and measure it plainly: a visible character is
+// half a font size wide (rich-text tags take no room), a line 1.2 font sizes high.
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UI;
@@ -13,6 +13,8 @@ namespace TMPro
 
         public string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
+        public TMP_FontAsset font { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
 
         public Vector2 GetPreferredValues(string text)
         {
@@ -24,4 +26,8 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    public class TMP_FontAsset : Object { }
+
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514 }
 }

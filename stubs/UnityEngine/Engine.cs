@@ -23,7 +23,7 @@ namespace UnityEngine
             Debug.LogException(e);
         }
 
-        // One frame: advances Time, sends Start (once, before a script's first Update), Update, LateUpdate and
+        // One frame: advances Time, sends Start (once, before a script's first Update), FixedUpdate, Update, LateUpdate and
         // OnGUI to every live enabled script whose object is active in the hierarchy, then carries out the
         // destroys asked for during the frame (and the delayed ones now due).
         public static void Frame(float dt)
@@ -42,6 +42,8 @@ namespace UnityEngine
                 mb.lifeStarted = true;
                 Lifecycle.Send(mb, Messages.For(mb.GetType()).Start);
             }
+            // One fixed step a frame, before Update as in Unity: bodies moved there are where Update finds them.
+            foreach (MonoBehaviour mb in scripts) if (Runs(mb)) Lifecycle.Send(mb, Messages.For(mb.GetType()).FixedUpdate);
             foreach (MonoBehaviour mb in scripts) if (Runs(mb)) Lifecycle.Send(mb, Messages.For(mb.GetType()).Update);
             foreach (MonoBehaviour mb in scripts) if (Runs(mb)) Lifecycle.Send(mb, Messages.For(mb.GetType()).LateUpdate);
             Hook(BeforeGUI);
@@ -79,7 +81,8 @@ namespace UnityEngine
         }
 
         // Destroys every object at once (sending OnDisable and OnDestroy), empties the registry and the pending
-        // destroys, and sets Time back to zero and Random to its first seed. Host settings (Screen size,
+        // destroys, and sets Random to its first seed. Time and the frame count go on from where they were, as they
+        // do in one run of the game (the plug-in's statics remember times and frames). Host settings (Screen size,
         // SystemInfo.StandInDevice, Physics.GroundHeight) and the GUI hooks are kept.
         public static void Reset()
         {
@@ -101,8 +104,7 @@ namespace UnityEngine
             Object.s_DelayedDestroy.Clear();
             Lifecycle.s_Behaviours.Clear();
             lock (Exceptions) Exceptions.Clear();
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = 0f;
-            Time.frameCount = 0;
+            Time.deltaTime = Time.unscaledDeltaTime = 0f;
             Random.InitState(0);
         }
     }

@@ -2,7 +2,7 @@
 // script messages Unity sends: only the members this plug-in calls. Messages are found by reflection on the
 // script's own (possibly private) parameterless methods: Awake and OnEnable when a script is added to an
 // active object or its object first becomes active in the hierarchy, OnEnable/OnDisable as it is enabled,
-// disabled, activated or deactivated, OnDestroy when destroyed; Start, Update, LateUpdate and OnGUI come from
+// disabled, activated or deactivated, OnDestroy when destroyed; Start, FixedUpdate, Update, LateUpdate and OnGUI come from
 // the frame loop (Engine.Frame). An exception thrown by a message is logged and kept in Engine.Exceptions,
 // and the world goes on, as in Unity.
 using System;
@@ -199,7 +199,7 @@ namespace UnityEngine
     // The script messages of one type: its own or its bases' parameterless methods of those names.
     internal sealed class Messages
     {
-        internal MethodInfo Awake, OnEnable, Start, Update, LateUpdate, OnGUI, OnDisable, OnDestroy;
+        internal MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy;
         static readonly Dictionary<Type, Messages> s_Cache = new Dictionary<Type, Messages>();
 
         internal static Messages For(Type type)
@@ -210,7 +210,7 @@ namespace UnityEngine
                 m = new Messages
                 {
                     Awake = Find(type, "Awake"), OnEnable = Find(type, "OnEnable"), Start = Find(type, "Start"),
-                    Update = Find(type, "Update"), LateUpdate = Find(type, "LateUpdate"), OnGUI = Find(type, "OnGUI"),
+                    FixedUpdate = Find(type, "FixedUpdate"), Update = Find(type, "Update"), LateUpdate = Find(type, "LateUpdate"), OnGUI = Find(type, "OnGUI"),
                     OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
                 };
                 s_Cache[type] = m;
