@@ -2,6 +2,10 @@
 // repair, dig), a chest, a pickable, a hit on a piece, spawns (the world's, a spawn point's, a nest's), a raid,
 // a death and the skills it costs, the inventory window. Each goes through the stand-in game the way the game
 // runs it, so the plug-in's patches act where they act in the game.
+// To meet them as someone who is not a member: the host is always an admin, and admins pass through while
+// AdminsBypassProtection is on; set it to false in <data>/config/weldevex.terroritysmellatory.cfg, and start
+// with --name/--id of a player whom the territory (made with terr_here, or written in the world file with its
+// owner and members, then terr_reload) does not count as owner or member.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -96,7 +96,7 @@ namespace TerroritySmellatory
             }
             var protection = TerritoryFlags.AccessProtect;
             // A build call or ward check is judged on build rights. Anything else, such as opening
-            // a container, is judged on inventory rights.
+            // a container, is judged on the doors, chests & stations right.
             if (BuildScope.Active || wardCheck)
             {
                 protection = TerritoryFlags.BuildProtect;

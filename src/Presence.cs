@@ -42,7 +42,7 @@ namespace TerroritySmellatory
                 out Territory governing, out Territory current);
             look.Time = Time.time;
             look.Frozen = player.IsDead() || player.IsTeleporting();
-            look.Blocked = Menu.IsVisible() || InventoryGui.IsVisible() || Minimap.IsOpen() || TerritoryPanel.IsOpen;
+            look.Blocked = Menu.IsVisible() || InventoryGui.IsVisible() || StoreGui.IsVisible() || Minimap.IsOpen() || TerritoryPanel.IsOpen;
             BannerSettings settings = Settings();
             BannerStep step = _plan.Step(in look, in settings);
 

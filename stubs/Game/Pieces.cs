@@ -138,13 +138,20 @@ public class Door : MonoBehaviour, Interactable
     {
         if (hold) return false;
         int state = GetState();
-        if (state == 0 && m_keyItem != null) return false;           // locked, and the stand-in has no inventory
+        if (state == 0 && m_keyItem != null) return false;           // locked: its key opens it (UseItem)
         if (state != 0 && m_canNotBeClosed) return false;
+        if (!PrivateArea.CheckAccess(transform.position, 0f, true, false)) return false;
         SetState(state == 0 ? 1 : 0);
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    // The key used on its locked door opens it.
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (m_keyItem == null || item == null || item.m_shared.m_name != m_keyItem.m_itemData.m_shared.m_name || GetState() != 0) return false;
+        SetState(1);
+        return true;
+    }
 }
 
 public class Container : MonoBehaviour, Interactable

@@ -96,6 +96,8 @@ public static class StandInWorld
         deer.m_faction = Character.Faction.AnimalsVeg;
 
         Prefab("wood_door", typeof(ZNetView), typeof(Door), typeof(Piece), typeof(WearNTear));
+        // Window shutters open and close as a door does.
+        Prefab("wood_window", typeof(ZNetView), typeof(Door), typeof(Piece), typeof(WearNTear));
         GameObject key = Item("CryptKey", "Crypt key");
         Prefab("key_door", typeof(ZNetView), typeof(Door)).GetComponent<Door>().m_keyItem = key.GetComponent<ItemDrop>();
         Prefab("oneway_door", typeof(ZNetView), typeof(Door)).GetComponent<Door>().m_canNotBeClosed = true;
