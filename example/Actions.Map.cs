@@ -44,14 +44,21 @@ namespace TerroritySmellatory.Example
                 + (mask == null ? "nothing drawn" : mask.enabled ? "under the explored mask '" + mask.texture.name + "'" : "not masked"));
             if (gate == null) return;
 
-            foreach (TextMeshProUGUI name in image.GetComponentsInChildren<TextMeshProUGUI>(true))
+            // Listed in the order they are drawn: each outline over those before it, a name alone last.
+            Graphic[] graphics = image.GetComponentsInChildren<Graphic>(true);
+            int DrawnAt(TextMeshProUGUI n)
+            {
+                int at = Array.FindIndex(graphics, g => g.name == "TS_MapArea_" + n.name.Substring("TS_MapName_".Length));
+                return at < 0 ? int.MaxValue : at;
+            }
+            foreach (TextMeshProUGUI name in image.GetComponentsInChildren<TextMeshProUGUI>(true).OrderBy(DrawnAt))
             {
                 string id = name.name.Substring("TS_MapName_".Length);
                 RectTransform at = name.rectTransform;
                 string place = name.gameObject.activeSelf
                     ? "shown at (" + P(at.anchorMin.x) + ", " + P(at.anchorMin.y) + ") of the window" + (at.pivot.y == 0f ? ", over its outline" : ", centred")
                     : "not shown";
-                Graphic outline = image.GetComponentsInChildren<Graphic>(true).FirstOrDefault(g => g.name == "TS_MapArea_" + id);
+                Graphic outline = graphics.FirstOrDefault(g => g.name == "TS_MapArea_" + id);
                 string drawn = "no outline (name only)";
                 if (outline != null)
                 {

@@ -81,8 +81,10 @@ namespace TerroritySmellatory.Example
         {
             foreach (ConfigSync sync in ConfigSync.ConfigSyncs.ToArray())
             {
+                string server = "server " + sync.ServerVersion + (sync.IsLocked ? ", locked" : ", not locked");
                 Out((sync.DisplayName ?? sync.Name) + " " + sync.CurrentVersion + ": " + (sync.IsSourceOfTruth ? "this machine's own values"
-                    : "the server's values (server " + sync.ServerVersion + ")" + (sync.IsLocked ? ", locked" : ", not locked")));
+                    : sync.StandInHoldsServerValues ? "the server's values (" + server + ")"
+                    : "this machine's own values (" + server + (sync.IsLocked ? ", but this player is an admin" : "") + ")"));
                 foreach (OwnConfigEntryBase entry in sync.AllConfigs.Where(e => e.SynchronizedConfig))
                 {
                     ConfigEntryBase c = entry.BaseConfig;

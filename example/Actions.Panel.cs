@@ -16,7 +16,7 @@ namespace TerroritySmellatory.Example
         [Verb("panel", ":panel - prints the territory panel as it is on screen")]
         static void Panel(string[] args)
         {
-            if (!PanelShown()) { Out("The territory panel is closed (:key Home or terr opens it)."); return; }
+            if (!PanelShown()) { Out("The territory panel is closed (the panel key, :key Home unless PanelKey is set, or terr opens it)."); return; }
             PrintPanel();
         }
 

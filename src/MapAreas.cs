@@ -351,6 +351,14 @@ namespace TerroritySmellatory
                     d.Name.rectTransform.pivot = area.NameAbove ? new Vector2(0.5f, 0f) : new Vector2(0.5f, 0.5f);
                 }
 
+                // A later child is drawn over an earlier one, and _areas runs most specific first:
+                // laid out from the end, a territory is drawn over those that hold it.
+                for (int i = _areas.Count - 1; i >= 0; i--)
+                {
+                    MapAreaMesh mesh = _drawn[_areas[i].Id].Mesh;
+                    if (mesh != null) mesh.rectTransform.SetAsLastSibling();
+                }
+
                 // Ids are collected first and removed afterwards, because removing from a
                 // dictionary while enumerating it throws.
                 _gone.Clear();

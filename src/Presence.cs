@@ -25,6 +25,9 @@ namespace TerroritySmellatory
         private static Territory _lastKnown;
         // The player's own PvP choice from before a territory forced it, given back on leaving.
         private static bool? _ownPvP;
+        // The PvP change made by the last crossing, kept for its welcome: BannerPlan may hold an epic
+        // welcome back for frames after the crossing that changed it.
+        private static bool? _welcomePvP;
 
         internal static void Tick(float dt)
         {
@@ -35,6 +38,7 @@ namespace TerroritySmellatory
                 Current = null;
                 ForcedPvP = null;
                 _ownPvP = null;
+                _welcomePvP = null;
                 return;
             }
 
@@ -53,6 +57,7 @@ namespace TerroritySmellatory
             if (now != null) _lastKnown = now;
 
             bool? pvpChangedTo = HoldPvP(player, now);
+            if (step.Changed) _welcomePvP = pvpChangedTo;
 
             if (left != null)
             {
@@ -61,7 +66,8 @@ namespace TerroritySmellatory
             Territory entered = step.Entry == 0 ? null : Live(step.Entry, governing, current);
             if (entered != null)
             {
-                Welcome(entered, step, pvpChangedTo);
+                Welcome(entered, step, _welcomePvP);
+                _welcomePvP = null;
             }
 
             if (now != null && now.Has(TerritoryFlags.Sanctuary)) Sanctuary.Apply(player, now);
@@ -76,6 +82,7 @@ namespace TerroritySmellatory
             ForcedPvP = null;
             _lastKnown = null;
             _ownPvP = null;
+            _welcomePvP = null;
         }
 
         private static BannerSettings Settings()

@@ -210,10 +210,12 @@ namespace TerroritySmellatory.Tests
                 Assert.Empty(Names(image));
             }
 
-            // The rule back, then the player's setting off.
+            // The rule back, then the player's setting off. A yard made inside meanwhile is drawn over
+            // the territory it sits in, though that one's outline is made after its own.
+            var yard = Claim("Yard", Territory.DefaultFlags, Circle(0f, 0f, 15f));
             Assert.True(TerritoryClient.Send(RequestOp.Update, shown.Clone(), shown.Id));
             TestWorld.Frames(2);
-            Assert.Single(Outlines(Map.m_mapImageSmall));
+            Assert.Equal(new[] { "TS_MapArea_" + shown.Id, "TS_MapArea_" + yard.Id }, Outlines(Map.m_mapImageSmall).Select(o => o.name));
             TSConfig.MapAreas.Value = false;
             TestWorld.Frames(2);
             foreach (RawImage image in BothMaps)

@@ -33,6 +33,15 @@ namespace TerroritySmellatory.Tests
             Assert.True(Open);
             Press(KeyCode.Escape);
             Assert.False(Open);
+
+            // Another key, set in the settings file as a player sets it.
+            string cfg = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".cfg");
+            System.IO.File.WriteAllText(cfg, System.IO.File.ReadAllText(cfg).Replace("PanelKey = Home", "PanelKey = F7"));
+            using var again = world.Restart();
+            Press(KeyCode.Home);
+            Assert.False(Open);
+            Press(KeyCode.F7);
+            Assert.True(Open);
         }
 
         [Fact]

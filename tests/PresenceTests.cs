@@ -105,6 +105,15 @@ namespace TerroritySmellatory.Tests
             Assert.Empty(covered);
             TestWorld.Frames(1);
             Assert.Equal("[HUD title] Keep | Entering Keep (stinger)", MessageHud.instance.StandInShown.Last());
+
+            // The welcome held back still says the PvP change its crossing made, frames before.
+            Claim("Arena", TerritoryFlags.Announce, PvPRule.ForcedOn, x: 40f);
+            WalkTo(me, 40f);
+            InventoryGui.StandInVisible = true;
+            WalkTo(me, 0f);
+            InventoryGui.StandInVisible = false;
+            TestWorld.Frames(1);
+            Assert.Equal("[HUD title] Keep | Entering Keep | " + PvPOff + " (stinger)", MessageHud.instance.StandInShown.Last());
         }
 
         [Fact]

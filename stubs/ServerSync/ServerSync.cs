@@ -61,6 +61,9 @@ namespace ServerSync
 
         public IEnumerable<OwnConfigEntryBase> AllConfigs => _entries;
 
+        // Client side: whether the server's values are in force here, which Apply decides.
+        public bool StandInHoldsServerValues => _holding;
+
         // Locked: on a client, the lock received from the server; otherwise the lock entry's own value.
         public bool IsLocked
         {

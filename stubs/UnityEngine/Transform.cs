@@ -57,6 +57,14 @@ namespace UnityEngine
         internal static Vector3 Divide(Vector3 a, Vector3 b) => new Vector3(
             b.x != 0f ? a.x / b.x : a.x, b.y != 0f ? a.y / b.y : a.y, b.z != 0f ? a.z / b.z : a.z);
 
+        // The last child is drawn over its siblings.
+        public void SetAsLastSibling()
+        {
+            if ((object)m_Parent == null) return;
+            m_Parent.m_Children.Remove(this);
+            m_Parent.m_Children.Add(this);
+        }
+
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
