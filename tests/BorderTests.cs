@@ -29,6 +29,13 @@ namespace TerroritySmellatory.Tests
             return TerritoryIndex.All.Single();
         }
 
+        // The server's list as a client gets it: the same territory without the border rule, and whether this player is an admin.
+        private static void ListFromServer(bool admin, int revision)
+        {
+            var keep = new Territory { Id = 1, Name = "Keep", Y = 32f, HalfX = 20f, HalfZ = 20f, Flags = TerritoryFlags.NoMonsterSpawns };
+            TerritoryClient.OnSnapshot(null, new ZPackage(Protocol.WriteSnapshot(1L, revision, admin, false, new[] { keep }, null).GetArray()));
+        }
+
         // The border pieces standing in the world once the outline has been placed again (once a second).
         private static GameObject[] Pieces()
         {
@@ -94,6 +101,15 @@ namespace TerroritySmellatory.Tests
             world.Player.transform.position = new Vector3(35f, 32f, 0f);
             Assert.Empty(Pieces());
             world.Player.transform.position = new Vector3(-25f, 32f, 0f);
+            Assert.NotEmpty(Pieces());
+
+            // A client the server does not call an admin sees none with the panel open, until it does.
+            BarrierTests.Fresh(typeof(Borders), "_harvested", false);
+            using var client = TestWorld.Start(ZNet.StandInMode.Client, playerAt: NearEdge);
+            TerritoryPanel.Open();
+            ListFromServer(admin: false, revision: 1);
+            Assert.Empty(Pieces());
+            ListFromServer(admin: true, revision: 2);
             Assert.NotEmpty(Pieces());
         }
     }

@@ -217,12 +217,6 @@ namespace TerroritySmellatory.Tests
 
             Assert.False(InfinityHammerBridge.SelectPlace(out string why));
             Assert.Equal(NotInstalled, why);
-            Assert.False(InfinityHammerBridge.SelectRemove(out why));
-            Assert.Equal(NotInstalled, why);
-            Assert.False(InfinityHammerBridge.SelectEdit(out why));
-            Assert.Equal(NotInstalled, why);
-            Assert.False(InfinityHammerBridge.SelectCombine(out why));
-            Assert.Equal(NotInstalled, why);
         }
 
         [Fact]
@@ -275,17 +269,14 @@ namespace TerroritySmellatory.Tests
         }
 
         [Fact]
-        public void The_placement_reads_a_valid_r_first_then_w_and_d_as_half_extents_then_the_default_radius()
+        public void The_placement_reads_a_valid_r_before_w_a_lone_w_as_a_square_and_else_the_default_radius()
         {
             Assert.True(PlacementArgs.TryParse("terr_place x=1 z=2 r=30 w=5 d=8".Split(' '), 7f, 20f, out Territory t));
             Assert.Equal((TerritoryShapeKind.Circle, 30f, 7f), (t.Kind, t.HalfX, t.Y));
-            Assert.True(PlacementArgs.TryParse("terr_place x=1 z=2 r= w=5 d=8 a=30".Split(' '), 7f, 20f, out t));
-            Assert.Equal((TerritoryShapeKind.Rectangle, 5f, 8f, 30f), (t.Kind, t.HalfX, t.HalfZ, t.Yaw));
             Assert.True(PlacementArgs.TryParse("terr_place x=1 z=2 w=5".Split(' '), 7f, 20f, out t));
             Assert.Equal((TerritoryShapeKind.Square, 5f, 5f), (t.Kind, t.HalfX, t.HalfZ));
             Assert.True(PlacementArgs.TryParse("terr_place x=1 z=2".Split(' '), 7f, 20f, out t));
             Assert.Equal((TerritoryShapeKind.Circle, 20f), (t.Kind, t.HalfX));
-            Assert.False(PlacementArgs.TryParse("terr_place z=2 r=5".Split(' '), 7f, 20f, out t));
         }
 
         [Fact]

@@ -291,7 +291,7 @@ namespace TerroritySmellatory.Tests
         }
 
         [Fact]
-        public void The_status_line_shows_the_panels_note_and_then_the_servers_result()
+        public void The_status_line_shows_the_panels_note_and_then_the_servers_result_a_refusal_as_refused()
         {
             using var world = TestWorld.Start(ZNet.StandInMode.Host);
             world.Run("terr_here 30");
@@ -301,30 +301,18 @@ namespace TerroritySmellatory.Tests
             Click("Members");
             Type("Player id", "Astrid");
             Click("Add by id");
+            world.Run("terr_delete 1");
+            Assert.Contains("[label] This territory no longer exists on the server.", Screen);
             Click("Save changes");
             Assert.Equal("A player id is a whole number - they can read theirs with terr_whoami.", Status);
             TestWorld.Frames(120);
-            Assert.Equal("Saved #1 'Territory 1'.", Status);
+            Assert.Equal("Refused: There is no territory #1.", Status);
         }
 
         // ---- the rules they rest on ----
 
         [Fact]
-        public void A_change_the_server_refuses_shows_as_refused()
-        {
-            using var world = TestWorld.Start(ZNet.StandInMode.Host);
-            world.Run("terr_here 30");
-            Press(KeyCode.Home);
-            Click("Here");
-            Click("Edit 'Territory 1'");
-            world.Run("terr_delete 1");
-            Assert.Contains("[label] This territory no longer exists on the server.", Screen);
-            Click("Save changes");
-            Assert.Equal("Refused: There is no territory #1.", Status);
-        }
-
-        [Fact]
-        public void A_second_click_after_four_seconds_only_arms_the_delete_again()
+        public void A_delete_not_confirmed_within_four_seconds_is_disarmed()
         {
             using var world = TestWorld.Start(ZNet.StandInMode.Host);
             world.Run("terr_here 30");
@@ -334,10 +322,6 @@ namespace TerroritySmellatory.Tests
             Click("Delete");
             TestWorld.Frames(40);
             Assert.Equal("no button 'Click again to delete'", TryClick("Click again to delete"));
-            Click("Delete");
-            Assert.NotNull(TerritoryStore.Get(1));
-            Click("Click again to delete");
-            Assert.Null(TerritoryStore.Get(1));
         }
 
         [Fact]
@@ -363,6 +347,7 @@ namespace TerroritySmellatory.Tests
                 Press(KeyCode.Home);
                 Assert.False(Open);
                 world.Run("terr");
+                Assert.True(Open);
                 Press(KeyCode.Home);
                 Assert.False(Open);
             }

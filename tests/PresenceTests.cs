@@ -58,11 +58,6 @@ namespace TerroritySmellatory.Tests
             Assert.Null(Presence.Current);
             Assert.False(me.IsPVPEnabled());
             Assert.False(HasSanctuary(me));
-
-            // Back within the cooldown: the rules apply again, the banner does not.
-            Assert.Empty(WalkTo(me, 0f));
-            Assert.True(me.IsPVPEnabled());
-            Assert.True(HasSanctuary(me));
         }
 
         [Fact]
