@@ -74,7 +74,6 @@ namespace TerroritySmellatory.Example
             float before = g.GetHealth();
             var hit = new HitData();
             hit.m_damage.m_damage = damage;
-            hit.m_point = g.transform.position;
             hit.SetAttacker(Me());
             g.Damage(hit);
             Out(string.Format(CultureInfo.InvariantCulture, "You hit {0} for {1:0.#}: health {2:0.#} -> {3:0.#}.",

@@ -145,7 +145,7 @@ namespace TerroritySmellatory.Example
                         spawns = new GameObject("zone " + zone.x + "," + zone.y, typeof(SpawnSystem)).GetComponent<SpawnSystem>();
                         spawns.transform.position = ZoneSystem.GetZonePos(zone);
                     }
-                    spawned = spawns.StandInSpawn(new SpawnSystem.SpawnData { m_name = prefab.name, m_prefab = prefab }, at);
+                    spawned = spawns.StandInSpawn(new SpawnSystem.SpawnData { m_prefab = prefab }, at);
                     break;
                 case "point":
                     CreatureSpawner point = new GameObject("spawner " + prefab.name, typeof(CreatureSpawner)).GetComponent<CreatureSpawner>();
@@ -169,7 +169,7 @@ namespace TerroritySmellatory.Example
         static void Raid(string[] args)
         {
             if (RandEventSystem.instance == null || ZNet.instance == null) throw new ArgumentException("there are no raids here");
-            List<Vector3> points = RandEventSystem.instance.StandInEventPoints(new RandomEvent { m_name = "raid" }, ZNet.instance.GetAllCharacterZDOS());
+            List<Vector3> points = RandEventSystem.instance.StandInEventPoints(new RandomEvent(), ZNet.instance.GetAllCharacterZDOS());
             Out(points.Count == 0 ? "No raid: no player stands where one may start."
                 : "A raid may start at " + string.Join(", ", points.Select(Spot)) + ".");
         }

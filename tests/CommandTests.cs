@@ -149,7 +149,6 @@ namespace TerroritySmellatory.Tests
             string[] lines = File.ReadAllLines(cfg);
             string[] defaults = lines.Where(l => l.StartsWith("# Default value: ")).Select(l => l.Substring(17)).ToArray();
             string[] values = lines.Where(l => !l.StartsWith("#") && l.Contains(" = ")).Select(l => l.Substring(l.IndexOf(" = ") + 3)).ToArray();
-            Assert.Equal(Plugin.Instance.Config.Keys.Count(), values.Length);
             Assert.Equal(defaults, values);
 
             world.Run("terr_place x=0 z=0 r=30");

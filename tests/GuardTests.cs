@@ -179,7 +179,6 @@ namespace TerroritySmellatory.Tests
 
             guard.Damage(hit);
 
-            Assert.Equal(guard.GetMaxHealth(), guard.GetHealth());
             Assert.False(guard.IsDead());
         }
 

@@ -53,11 +53,7 @@ namespace TerroritySmellatory.Tests
         // and the tool files are seen to as the plug-in's Start does when it finds Infinity Hammer.
         private static void Hammer(bool installed)
         {
-            if (!installed)
-            {
-                InfinityHammerStandIn.Uninstall();
-                return;
-            }
+            if (!installed) return;
             InfinityHammerStandIn.Install();
             InfinityHammerBridge.EnsureToolFile();
         }
@@ -65,7 +61,6 @@ namespace TerroritySmellatory.Tests
         public void Dispose()
         {
             Terminal.m_cheat = false;
-            InfinityHammerStandIn.Uninstall();
         }
 
         // A panel button clicked, as the player clicks it.

@@ -484,7 +484,6 @@ namespace TerroritySmellatory.Tests
         private static void Forget()
         {
             GUIStandIn.Reset();
-            InfinityHammerStandIn.Uninstall();
             Terminal.m_cheat = false;
             const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static;
             System.Type panel = typeof(TerritoryPanel);

@@ -162,7 +162,7 @@ namespace TerroritySmellatory.Tests
         {
             using var world = Inside("Pasture", TerritoryFlags.NoMonsterSpawns);
             var spawns = new GameObject("zone", typeof(SpawnSystem)).GetComponent<SpawnSystem>();
-            SpawnSystem.SpawnData Data(string prefab) => new SpawnSystem.SpawnData { m_name = prefab, m_prefab = Prefab(prefab) };
+            SpawnSystem.SpawnData Data(string prefab) => new SpawnSystem.SpawnData { m_prefab = Prefab(prefab) };
             SpawnArea Nest(params string[] prefabs)
             {
                 var nest = new GameObject("nest", typeof(SpawnArea)).GetComponent<SpawnArea>();
@@ -186,7 +186,7 @@ namespace TerroritySmellatory.Tests
         public void A_raid_picks_no_player_standing_inside()
         {
             using var world = Inside("Village", TerritoryFlags.NoRaids);
-            int Points() => RandEventSystem.instance.StandInEventPoints(new RandomEvent { m_name = "raid" }, ZNet.instance.GetAllCharacterZDOS()).Count;
+            int Points() => RandEventSystem.instance.StandInEventPoints(new RandomEvent(), ZNet.instance.GetAllCharacterZDOS()).Count;
 
             Assert.Equal(0, Points());
             world.Player.transform.position = At(100f, 0f);

@@ -56,7 +56,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public IEnumerable<BepInDependency> Dependencies { get; internal set; } = new BepInDependency[0];
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
@@ -79,7 +78,6 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
@@ -88,10 +86,8 @@ namespace BepInEx
             BepInPlugin meta = Chainloader.MetadataOf(GetType());
             if (meta == null)
                 throw new InvalidOperationException("Plug-in type " + GetType().FullName + " has no [BepInPlugin] attribute.");
-            if (!Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info) || (info.Instance != null && info.Instance != this))
-                info = new PluginInfo { Metadata = meta, Dependencies = Chainloader.DependenciesOf(GetType()) };
-            info.Instance = this;
-            Info = info;
+            if (Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info) && (info.Instance == null || info.Instance == this))
+                info.Instance = this;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
@@ -134,7 +130,7 @@ namespace BepInEx.Bootstrap
                 return null;
             }
 
-            var info = new PluginInfo { Metadata = meta, Dependencies = deps };
+            var info = new PluginInfo { Metadata = meta };
             PluginInfos[meta.GUID] = info;
             Log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
             if (ManagerObject == null)
@@ -178,8 +174,7 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug
+        Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32
     }
 
     public class ManualLogSource
@@ -216,12 +211,10 @@ namespace BepInEx.Logging
             return level.ToString();
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
 
         public static void ClearLines() { lock (Gate) Lines.Clear(); }
     }

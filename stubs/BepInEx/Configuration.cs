@@ -43,13 +43,11 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags ?? new object[0];
         }
     }
 
@@ -58,7 +56,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -83,29 +80,9 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) +
             " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-                throw new ArgumentException("At least one acceptable value is needed", nameof(acceptableValues));
-            AcceptableValues = acceptableValues;
-        }
-
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => TomlTypeConverter.ConvertToString(v, typeof(T))));
     }
 
     public abstract class ConfigEntryBase
@@ -150,7 +127,7 @@ namespace BepInEx.Configuration
         protected T ClampValue<T>(T value) =>
             Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
 
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
+        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender);
 
         // The lines written into the file above "key = value".
         public void WriteDescription(TextWriter writer)
@@ -206,8 +183,6 @@ namespace BepInEx.Configuration
 
     public class SettingChangedEventArgs : EventArgs
     {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
     }
 
     public class ConfigFile
@@ -224,8 +199,6 @@ namespace BepInEx.Configuration
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public event EventHandler ConfigReloaded;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
@@ -234,9 +207,6 @@ namespace BepInEx.Configuration
             if (File.Exists(ConfigFilePath)) Reload();
             else if (saveOnInit) Save();
         }
-
-        public IEnumerable<ConfigDefinition> Keys { get { lock (_gate) return _entries.Select(e => e.Definition).ToList(); } }
-        public bool ContainsKey(ConfigDefinition key) { lock (_gate) return _entries.Any(e => e.Definition.Equals(key)); }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description ?? ""));
@@ -266,12 +236,6 @@ namespace BepInEx.Configuration
                 if (SaveOnConfigSet) Save();
                 return entry;
             }
-        }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (_gate) entry = _entries.FirstOrDefault(e => e.Definition.Equals(configDefinition)) as ConfigEntry<T>;
-            return entry != null;
         }
 
         // Reads the file: a bound setting takes the value found, others are kept for a later Bind.
@@ -343,9 +307,9 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
+        internal void OnSettingChanged(object sender)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed));
+            SettingChanged?.Invoke(sender, new SettingChangedEventArgs());
             if (!_loading && SaveOnConfigSet) Save();
         }
     }
@@ -369,9 +333,6 @@ namespace BepInEx.Configuration
 
         // Pressed this frame, with its modifiers held.
         public bool IsDown() => IsSet && ZInput.GetKeyDown(MainKey) && Modifiers.All(ZInput.GetKey);
-
-        // Held now, with its modifiers.
-        public bool IsPressed() => IsSet && ZInput.GetKey(MainKey) && Modifiers.All(ZInput.GetKey);
 
         public override string ToString() =>
             IsSet ? string.Join(" + ", Modifiers.Concat(new[] { MainKey }).Select(k => k.ToString())) : "Not set";

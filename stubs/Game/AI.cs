@@ -17,7 +17,6 @@ public class BaseAI : MonoBehaviour
     [NonSerialized] protected bool m_alerted;
     [NonSerialized] protected float m_randomMoveTimer;
     [NonSerialized] protected Vector3 m_randomMoveTarget;
-    [NonSerialized] protected bool m_moving;
     // The host's handle: a spot the brain walks to and stays at, before anything else it would do.
     public Vector3? StandInWalkTo;
 
@@ -49,7 +48,6 @@ public class BaseAI : MonoBehaviour
         m_alerted = alert;
         if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_alert, alert);
     }
-    public bool IsMoving() => m_moving;
 
     // Wanders to a random spot within m_randomMoveRange of the spawn point every m_randomMoveInterval seconds.
     protected void IdleMovement(float dt)
@@ -78,13 +76,11 @@ public class BaseAI : MonoBehaviour
         transform.position = pos + dir * step;
         if (m_character != null && m_character.m_body != null) m_character.m_body.linearVelocity = dir * speed;
         if (m_character != null) m_character.SetLookDir(dir);
-        m_moving = true;
         return false;
     }
 
     public void StopMoving()
     {
-        m_moving = false;
         if (m_character != null && m_character.m_body != null) m_character.m_body.linearVelocity = Vector3.zero;
     }
 
@@ -120,7 +116,6 @@ public class MonsterAI : BaseAI
     public bool m_fleeIfNotAlerted;
     public bool m_enableHuntPlayer;
     public float m_maxChaseDistance;
-    public float m_alertRange = 9999f;
     public Character m_targetCreature;
     public StaticTarget m_targetStatic;
     public Vector3 m_lastKnownTargetPos;
@@ -134,8 +129,6 @@ public class MonsterAI : BaseAI
     [NonSerialized] bool m_struck;
 
     public override void SetAlerted(bool alert) => base.SetAlerted(alert);
-
-    public Character GetTargetCreature() => m_targetCreature;
 
     // Takes the nearest enemy in sight as its target and is alerted (calm again once it has none); forgets a
     // target it has not seen for 10 s; chases its target creature (m_maxChaseDistance 0 means no limit), striking
@@ -166,7 +159,6 @@ public class MonsterAI : BaseAI
                     if (m_character != null) m_character.StandInAttacking = m_struck = true;
                     var hit = new HitData();
                     hit.m_damage.m_damage = StandInStrikeDamage;
-                    hit.m_point = m_lastKnownTargetPos;
                     hit.SetAttacker(m_character);
                     target.Damage(hit);
                 }

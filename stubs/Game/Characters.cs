@@ -41,7 +41,6 @@ public class Character : MonoBehaviour
     [NonSerialized] protected BaseAI m_baseAI;
     [NonSerialized] protected SEMan m_seman;
     [NonSerialized] protected bool m_dead;
-    [NonSerialized] protected bool m_walk;
     [NonSerialized] protected Vector3 m_lookDir = Vector3.forward;
     [NonSerialized] protected float m_currentHealth = -1f;
 
@@ -61,7 +60,7 @@ public class Character : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         m_body = GetComponent<Rigidbody>();
         m_baseAI = GetComponent<BaseAI>();
-        m_seman = new SEMan(this, m_nview);
+        m_seman = new SEMan();
         if (m_currentHealth < 0f) m_currentHealth = m_health;
         if (!s_characters.Contains(this)) s_characters.Add(this);
     }
@@ -80,19 +79,15 @@ public class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public bool IsTamed() => m_tamed;
     public bool IsFlying() => m_flying;
-    public bool IsBoss() => m_boss;
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : StandInVelocity;
     public float GetRadius() => m_radius;
     public float GetHeight() => m_height;
     public BaseAI GetBaseAI() => m_baseAI != null ? m_baseAI : (m_baseAI = GetComponent<BaseAI>());
     public Faction GetFaction() => m_faction;
-    public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan(this, m_nview));
+    public SEMan GetSEMan() => m_seman ?? (m_seman = new SEMan());
     public bool InAttack() => StandInAttacking;
     public float GetHealth() => m_currentHealth < 0f ? m_health : m_currentHealth;
-    public float GetMaxHealth() => m_health;
     public void SetHealth(float health) => m_currentHealth = Mathf.Max(0f, Mathf.Min(health, m_health));
-    public bool IsWalking() => m_walk;
-    public Vector3 GetLookDir() => m_lookDir;
 
     public ZDOID GetZDOID()
     {
@@ -100,7 +95,7 @@ public class Character : MonoBehaviour
         return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     }
 
-    public void SetWalk(bool walk) => m_walk = walk;
+    public void SetWalk(bool walk) { }
 
     public void SetLookDir(Vector3 dir, float turnSpeed = 0f)
     {
@@ -206,7 +201,6 @@ public class Player : Humanoid
     public bool StandInPlaceMode;
     public GameObject StandInPlacementPrefab;
     public Vector3 StandInPlacementPoint;
-    public Quaternion StandInPlacementRotation = Quaternion.identity;
     public bool StandInPlacementValid;
     public Piece StandInHoveringPiece;
 
@@ -290,7 +284,6 @@ public class Player : Humanoid
         StandInPlaceMode = true;
         StandInPlacementPrefab = prefab;
         StandInPlacementPoint = point;
-        StandInPlacementRotation = rotation;
         UpdatePlacementGhost(true);
         if (!StandInPlacementValid) return null;
         GameObject go = Instantiate(prefab, point, rotation);
@@ -361,7 +354,6 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public Vector3 m_point;
     public ZDOID m_attacker = ZDOID.None;
     [NonSerialized] private Character m_attackerCharacter;
 
@@ -389,10 +381,8 @@ public class StatusEffect : ScriptableObject
     public Sprite m_icon;
     public float m_ttl;
     public float m_time;
-    [NonSerialized] protected Character m_character;
 
     public int NameHash() => name.GetStableHashCode();
-    public void SetCharacter(Character character) => m_character = character;
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;
     public StatusEffect Clone()
@@ -414,15 +404,7 @@ public class SE_Stats : StatusEffect
 
 public class SEMan
 {
-    private readonly Character m_character;
-    private readonly ZNetView m_nview;
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
-
-    public SEMan(Character character, ZNetView nview)
-    {
-        m_character = character;
-        m_nview = nview;
-    }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
@@ -446,7 +428,6 @@ public class SEMan
             return have;
         }
         StatusEffect copy = statusEffect.Clone();
-        copy.SetCharacter(m_character);
         m_statusEffects.Add(copy);
         return copy;
     }

@@ -25,7 +25,6 @@ public class Terminal : MonoBehaviour
         }
 
         public int Length => Args.Length;
-        public string this[int i] => Args[i];
     }
 
     public class ConsoleCommand
@@ -145,7 +144,7 @@ public class Console : Terminal
 
 public class Talker : MonoBehaviour
 {
-    public enum Type { Whisper, Normal, Shout, Ping }
+    public enum Type { Whisper, Normal }
 }
 
 public class Chat : Terminal

@@ -21,6 +21,5 @@ public partial class PlayerProfile
     public PlayerProfile(string name, long playerID) { m_playerName = name; m_playerID = playerID; }
 
     public string GetName() => m_playerName;
-    public void SetName(string name) => m_playerName = name;
     public long GetPlayerID() => m_playerID;
 }

@@ -36,8 +36,6 @@ public partial class Localization
 
     public readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
-    public void AddWord(string key, string value) => m_translations[key] = value;
-
     public string Localize(string text)
     {
         if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;

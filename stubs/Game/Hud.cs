@@ -105,13 +105,9 @@ public class TextInput : MonoBehaviour
 // in Update, and reaches OnGUI as that frame's KeyDown event; not after that. GUIStandIn.Reset forgets it.
 public static class ZInput
 {
-    private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
-
     public static void StandInPress(KeyCode key) => GUIStandIn.PressKey(key);
-    public static void StandInHold(KeyCode key, bool held) { if (held) s_held.Add(key); else s_held.Remove(key); }
-    public static void StandInReset() => s_held.Clear();
 
     public static bool GetKeyDown(KeyCode key) => GUIStandIn.KeyDownThisFrame(key);
 
-    public static bool GetKey(KeyCode key) => s_held.Contains(key) || GetKeyDown(key);
+    public static bool GetKey(KeyCode key) => GetKeyDown(key);
 }

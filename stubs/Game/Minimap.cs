@@ -126,12 +126,6 @@ public class Minimap : MonoBehaviour
         y = Mathf.RoundToInt(p.z / m_pixelSize + half);
     }
 
-    public Vector3 PixelToWorld(int x, int y)
-    {
-        int half = m_textureSize / 2;
-        return new Vector3((x - half) * m_pixelSize, 0f, (y - half) * m_pixelSize);
-    }
-
     // Every pixel within radius of p; true when any was new.
     public bool Explore(Vector3 p, float radius)
     {
@@ -148,14 +142,6 @@ public class Minimap : MonoBehaviour
 
     // A pixel another player's shared map has seen.
     public bool ExploreOthers(int x, int y) => Set(m_exploredOthers, x, y);
-
-    public bool IsExplored(Vector3 p)
-    {
-        WorldToPixel(p, out int x, out int y);
-        if (x < 0 || y < 0 || x >= m_textureSize || y >= m_textureSize) return false;
-        int i = y * m_textureSize + x;
-        return m_explored[i] || m_exploredOthers[i];
-    }
 
     private bool Set(BitArray bits, int x, int y)
     {

@@ -8,9 +8,6 @@ using UnityEngine;
 
 public partial class World
 {
-    public string m_name;
-    public long m_uid;
-    public World(string name, long uid) { m_name = name; m_uid = uid; }
 }
 
 public partial class ZNetPeer
@@ -110,8 +107,6 @@ public partial class ZNet : MonoBehaviour
         s_root = null;
     }
 
-    public StandInMode GetStandInMode() => m_options.Mode;
-
     // A client joins its server over `socket`.
     public ZNetPeer StandInConnect(ISocket socket)
     {
@@ -160,7 +155,7 @@ public partial class ZNet : MonoBehaviour
         {
             m_worldName = m_options.WorldName ?? "";
             m_worldUid = m_options.WorldUid != 0 ? m_options.WorldUid : ((long)m_worldName.GetStableHashCode() << 16) ^ 0x5EED;
-            m_world = new World(m_worldName, m_worldUid);
+            m_world = new World();
             ServerSync.ConfigSync.SourceChanged += StandInSendConfigs;
         }
     }
@@ -257,16 +252,11 @@ public partial class ZNet : MonoBehaviour
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
-    public long GetUID() => ZDOMan.GetSessionID();
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
-    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public string GetWorldName() => m_worldName;
     public long GetWorldUID() => m_worldUid;
     public Vector3 GetReferencePosition() => m_referencePosition;
-    public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
-    public void SetCharacterID(ZDOID id) => m_characterID = id;
-    public ZDOID GetCharacterID() => m_characterID;
 
     public SimulationDistance GetSyncedSimulationDistance() =>
         new SimulationDistance(StandInNearArea, StandInDistantArea, true);

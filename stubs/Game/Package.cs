@@ -64,7 +64,5 @@ public partial class ZPackage
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
-    public void Clear() { m_stream.SetLength(0); m_stream.Position = 0; }
 }

@@ -8,14 +8,12 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public string m_name = "";
     public Sprite m_icon;
     public bool m_canBeRemoved = true;
     [NonSerialized] private long m_creator;
 
     public long GetCreator() => m_creator;
     public void SetCreator(long uid) => m_creator = uid;
-    public bool IsPlacedByPlayer() => m_creator != 0L;
 }
 
 // A built piece's health: hits take it down, a repair restores it, at zero the piece is gone.
@@ -32,7 +30,6 @@ public class WearNTear : MonoBehaviour
     }
 
     public float GetHealth() => m_healthNow < 0f ? m_health : m_healthNow;
-    public float GetHealthPercentage() => m_health > 0f ? GetHealth() / m_health : 0f;
 
     public void Damage(HitData hit)
     {
@@ -73,8 +70,6 @@ public class PrivateArea : MonoBehaviour
     private void Awake() { if (!s_allAreas.Contains(this)) s_allAreas.Add(this); }
     private void OnDestroy() => s_allAreas.Remove(this);
 
-    public static List<PrivateArea> GetAllAreas() => s_allAreas;
-
     public bool IsEnabled() => StandInActive;
 
     public long GetCreator()
@@ -113,7 +108,6 @@ public class PrivateArea : MonoBehaviour
 
 public class Door : MonoBehaviour, Interactable
 {
-    public string m_name = "door";
     public ItemDrop m_keyItem;
     public bool m_canNotBeClosed;
     [NonSerialized] private ZNetView m_nview;
@@ -156,15 +150,12 @@ public class Door : MonoBehaviour, Interactable
 
 public class Container : MonoBehaviour, Interactable
 {
-    public string m_name = "Chest";
     public bool m_checkGuardStone = true;
-    public Humanoid StandInOpenedBy;
 
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
         if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position, 0f, true, false)) return false;
-        StandInOpenedBy = character;
         return true;
     }
 
@@ -173,8 +164,6 @@ public class Container : MonoBehaviour, Interactable
 
 public class Pickable : MonoBehaviour, Interactable
 {
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
     public bool m_picked;
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
@@ -189,16 +178,12 @@ public class Pickable : MonoBehaviour, Interactable
 
 public class CraftingStation : MonoBehaviour
 {
-    public string m_name = "";
-    public float m_rangeBuild = 20f;
     public GameObject m_areaMarker;
 }
 
 // The dashed ground circle under a crafting station: a segment prefab repeated round the circle.
 public class CircleProjector : MonoBehaviour
 {
-    public float m_radius = 5f;
-    public int m_nrOfSegments = 20;
     public GameObject m_prefab;
     public LayerMask m_mask;
 }
@@ -232,7 +217,6 @@ public class ItemDrop : MonoBehaviour
             public Attack m_attack = new Attack();   // its swing (a tool's reshapes the ground: m_spawnOnHitTerrain)
         }
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
         public GameObject m_dropPrefab;
     }
 
@@ -262,13 +246,6 @@ public class ObjectDB : MonoBehaviour
             if (item != null && item.name == name) return item;
         return null;
     }
-
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        foreach (StatusEffect se in m_StatusEffects)
-            if (se != null && se.NameHash() == nameHash) return se;
-        return null;
-    }
 }
 
 // A weapon's attack. Striking the ground with a tool that reshapes it spawns the terrain op there, which a
@@ -286,7 +263,7 @@ public class Attack
         if (target == null) return SpawnOnHitTerrain(point, m_spawnOnHitTerrain) != null;
         WearNTear wear = target.GetComponent<WearNTear>();
         if (wear == null) return false;
-        HitData hit = new HitData { m_point = point };
+        HitData hit = new HitData();
         if (m_weapon != null) hit.m_damage = m_weapon.m_shared.m_damages;
         hit.SetAttacker(m_character);
         wear.Damage(hit);

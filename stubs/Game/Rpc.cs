@@ -1,5 +1,5 @@
 // Stand-in for the game's connection-level networking (ISocket, ZRpc, ZRoutedRpc): calls by method-name hash
-// with their arguments written into a ZPackage; only what this plug-in calls, plus an in-process socket pair.
+// with their arguments written into a ZPackage; only what this plug-in calls.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -14,51 +14,6 @@ public interface ISocket
     int GetSendQueueSize();          // bytes sent and not yet taken by the other end
 }
 
-// Two sockets joined in memory, one for each end: what one end sends the other receives in order.
-public class LoopbackSocket : ISocket
-{
-    readonly Queue<byte[]> m_inbox = new Queue<byte[]>();
-    int m_inboxBytes;
-    LoopbackSocket m_other;
-    bool m_closed;
-    readonly string m_remoteHostName;
-
-    LoopbackSocket(string remoteHostName) { m_remoteHostName = remoteHostName; }
-
-    // `a` reports hostNameOfB as its host name and `b` reports hostNameOfA.
-    public static void CreatePair(string hostNameOfA, string hostNameOfB, out LoopbackSocket a, out LoopbackSocket b)
-    {
-        a = new LoopbackSocket(hostNameOfB);
-        b = new LoopbackSocket(hostNameOfA);
-        a.m_other = b;
-        b.m_other = a;
-    }
-
-    public bool IsConnected() => !m_closed && !m_other.m_closed;
-    public string GetHostName() => m_remoteHostName;
-    public void Close() => m_closed = true;
-
-    public void Send(ZPackage pkg)
-    {
-        if (!IsConnected()) return;
-        byte[] data = pkg.GetArray();
-        lock (m_other.m_inbox) { m_other.m_inbox.Enqueue(data); m_other.m_inboxBytes += data.Length; }
-    }
-
-    public ZPackage Recv()
-    {
-        lock (m_inbox)
-        {
-            if (m_inbox.Count == 0) return null;
-            byte[] data = m_inbox.Dequeue();
-            m_inboxBytes -= data.Length;
-            return new ZPackage(data);
-        }
-    }
-
-    public int GetSendQueueSize() { lock (m_other.m_inbox) return m_other.m_inboxBytes; }
-}
-
 public partial class ZRpc
 {
     readonly ISocket m_socket;
@@ -69,12 +24,10 @@ public partial class ZRpc
     public ISocket GetSocket() => m_socket;
     public bool IsConnected() => m_socket != null && m_socket.IsConnected();
 
-    public void Register(string name, Action<ZRpc> f) => m_functions[name.GetStableHashCode()] = (rpc, p) => f(rpc);
     public void Register<T>(string name, Action<ZRpc, T> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, p) => f(rpc, (T)ReadParameter(typeof(T), p));
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) =>
         m_functions[name.GetStableHashCode()] = (rpc, p) => f(rpc, (T)ReadParameter(typeof(T), p), (U)ReadParameter(typeof(U), p));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void Invoke(string method, params object[] parameters)
     {
@@ -154,7 +107,7 @@ public partial class ZRpc
     }
 }
 
-// Calls addressed to a machine (by its session id, or everybody) and optionally to one object's ZNetView on it;
+// Calls addressed to a machine (by its session id, or everybody) and to one object's ZNetView on it;
 // clients send through the server, which passes them on.
 public partial class ZRoutedRpc
 {
@@ -163,7 +116,6 @@ public partial class ZRoutedRpc
 
     readonly bool m_server;
     readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
     public ZRoutedRpc(bool server) { m_server = server; instance = this; }
 
@@ -175,18 +127,6 @@ public partial class ZRoutedRpc
 
     internal void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = (s, p) => f(s);
-    public void Register<T>(string name, Action<long, T> f) =>
-        m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)ZRpc.ReadParameter(typeof(T), p));
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name.GetStableHashCode()] = (s, p) => f(s, (T)ZRpc.ReadParameter(typeof(T), p), (U)ZRpc.ReadParameter(typeof(U), p));
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(ServerID(), ZDOID.None, methodName, parameters);
-
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
-
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
         var args = new ZPackage();
@@ -196,13 +136,6 @@ public partial class ZRoutedRpc
             Sender = ZDOMan.GetSessionID(), Target = targetPeerID, TargetZDO = targetZDO,
             Method = methodName.GetStableHashCode(), Args = args.GetArray()
         }, null);
-    }
-
-    long ServerID()
-    {
-        if (m_server) return ZDOMan.GetSessionID();
-        var peer = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
-        return peer != null ? peer.m_uid : 0L;
     }
 
     class Routed
@@ -251,11 +184,7 @@ public partial class ZRoutedRpc
         var args = new ZPackage(d.Args);
         try
         {
-            if (d.TargetZDO.IsNone())
-            {
-                if (m_functions.TryGetValue(d.Method, out var f)) f(d.Sender, args);
-                return;
-            }
+            if (d.TargetZDO.IsNone()) return;
             GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(d.TargetZDO) : null;
             ZNetView view = go != null ? go.GetComponent<ZNetView>() : null;
             if (view != null) view.HandleRoutedRPC(d.Sender, d.Method, args);

@@ -73,8 +73,6 @@ public partial class ZNetScene : MonoBehaviour
         m_madeHere.Remove(view);
     }
 
-    public int StandInInstanceCount() => m_instances.Count;
-
     // Destroys every networked object at once (the world is being left).
     public void StandInDestroyAll()
     {
@@ -246,33 +244,12 @@ public partial class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() => m_zdo = null;
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
 
-    public void Register(string name, Action<long> f) => Functions()[name.GetStableHashCode()] = (s, p) => f(s);
     public void Register<T>(string name, Action<long, T> f) =>
         Functions()[name.GetStableHashCode()] = (s, p) => f(s, (T)ZRpc.ReadParameter(typeof(T), p));
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        Functions()[name.GetStableHashCode()] = (s, p) => f(s, (T)ZRpc.ReadParameter(typeof(T), p), (U)ZRpc.ReadParameter(typeof(U), p));
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        Functions()[name.GetStableHashCode()] = (s, p) =>
-            f(s, (T)ZRpc.ReadParameter(typeof(T), p), (U)ZRpc.ReadParameter(typeof(U), p), (V)ZRpc.ReadParameter(typeof(V), p));
-    public void Unregister(string name) => Functions().Remove(name.GetStableHashCode());
 
     Dictionary<int, Action<long, ZPackage>> Functions() => m_functions ?? (m_functions = new Dictionary<int, Action<long, ZPackage>>());
-
-    // Calls a method registered on this object on the machine that owns it (or on `target`, or everybody).
-    public void InvokeRPC(string method, params object[] parameters)
-    {
-        if (IsValid()) ZRoutedRpc.instance?.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
-    }
-
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (IsValid()) ZRoutedRpc.instance?.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
-    }
 
     internal void HandleRoutedRPC(long sender, int methodHash, ZPackage args)
     {

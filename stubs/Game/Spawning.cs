@@ -10,7 +10,6 @@ public class SpawnSystem : MonoBehaviour
     [Serializable]
     public class SpawnData
     {
-        public string m_name = "";
         public bool m_enabled = true;
         public GameObject m_prefab;
     }
@@ -54,8 +53,6 @@ public class SpawnArea : MonoBehaviour
     {
         public GameObject m_prefab;
         public float m_weight = 1f;
-        public int m_minLevel = 1;
-        public int m_maxLevel = 1;
     }
 
     public List<SpawnData> m_prefabs = new List<SpawnData>();
@@ -86,15 +83,12 @@ public class SpawnArea : MonoBehaviour
 
 public class RandomEvent
 {
-    public string m_name = "";
     public bool m_enabled = true;
-    public bool m_nearBaseOnly;
 }
 
 public class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
-    public List<RandomEvent> m_events = new List<RandomEvent>();
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }

@@ -110,22 +110,19 @@ public static class StandInWorld
         marker.transform.SetParent(bench.transform, false);
         marker.SetActive(false);
         CircleProjector projector = marker.GetComponent<CircleProjector>();
-        projector.m_radius = 20f;
         projector.m_prefab = segment;
         projector.m_mask = LayerMask.GetMask("Default", "static_solid", "terrain", "piece");
         CraftingStation station = bench.GetComponent<CraftingStation>();
-        station.m_name = "Workbench";
         station.m_areaMarker = marker;
 
         Prefab("sfx_shieldgenerator_hit", typeof(ZNetView), typeof(ZSFX));
 
         GameObject ward = Prefab("guard_stone", typeof(ZNetView), typeof(Piece), typeof(PrivateArea));
-        ward.GetComponent<Piece>().m_name = "Ward";
         ward.GetComponent<Piece>().m_icon = Sprite.Create(new Texture2D(8, 8), new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f));
 
         Prefab("piece_chest_wood", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(Container));
         Prefab("Pickable_Mushroom", typeof(ZNetView), typeof(Pickable));
-        Prefab("wood_wall", typeof(ZNetView), typeof(Piece), typeof(WearNTear)).GetComponent<Piece>().m_name = "Wood wall";
+        Prefab("wood_wall", typeof(ZNetView), typeof(Piece), typeof(WearNTear));
 
         // Tools: the hoe's swing at the ground leaves a dug spot; the others deal their kind of damage.
         GameObject dig = new GameObject("ground_dig");

@@ -30,8 +30,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s o) => x == o.x && y == o.y;
     public override bool Equals(object obj) => obj is Vector2s o && Equals(o);
     public override int GetHashCode() => x * 65599 + y;
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
@@ -54,18 +52,15 @@ public struct SimulationDistance
 public static partial class ZDOVars
 {
     public static readonly int s_playerID = "playerID".GetStableHashCode();
-    public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_state = "state".GetStableHashCode();
     public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
     public static readonly int s_alert = "alert".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
-    public static readonly int s_health = "health".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
 }
 
 public partial class ZDO
 {
-    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+    public enum ObjectType { Default }
 
     public ZDOID m_uid;
     long m_owner;
@@ -81,9 +76,7 @@ public partial class ZDO
     readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     readonly Dictionary<int, Vector3> m_vec3s = new Dictionary<int, Vector3>();
-    readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
-    readonly Dictionary<int, byte[]> m_bytes = new Dictionary<int, byte[]>();
 
     // Rises with every change; the object sync sends a record to a peer when it is above what the peer has.
     public uint DataRevision { get; internal set; }
@@ -103,7 +96,6 @@ public partial class ZDO
 
     public bool IsValid() => m_valid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => m_owner != 0L;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; Changed(); } }
 
@@ -120,23 +112,17 @@ public partial class ZDO
     public Vector2s GetSector() => ZoneSystem.GetZone(m_position);
 
     public void Set(int hash, int value) => Put(m_ints, hash, value, this);
-    public void Set(int hash, long value) => Put(m_longs, hash, value, this);
     public void Set(int hash, float value) => Put(m_floats, hash, value, this);
     public void Set(int hash, bool value) => Put(m_ints, hash, value ? 1 : 0, this);
     public void Set(int hash, string value) => Put(m_strings, hash, value ?? "", this);
     public void Set(int hash, Vector3 value) => Put(m_vec3s, hash, value, this);
-    public void Set(int hash, Quaternion value) => Put(m_quats, hash, value, this);
     public void Set(int hash, ZDOID value) => Put(m_zdoids, hash, value, this);
-    public void Set(int hash, byte[] value) { m_bytes[hash] = value; Changed(); }
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     public int GetInt(int hash, int defaultValue = 0) => Get(m_ints, hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Get(m_longs, hash, defaultValue);
@@ -144,18 +130,13 @@ public partial class ZDO
     public bool GetBool(int hash, bool defaultValue = false) => m_ints.TryGetValue(hash, out int v) ? v != 0 : defaultValue;
     public string GetString(int hash, string defaultValue = "") => Get(m_strings, hash, defaultValue);
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(m_vec3s, hash, defaultValue);
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Get(m_quats, hash, defaultValue);
     public ZDOID GetZDOID(int hash) => Get(m_zdoids, hash, ZDOID.None);
-    public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(m_bytes, hash, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab + " at " + m_position;
 
@@ -169,9 +150,7 @@ public partial class ZDO
         WriteMap(pkg, m_floats, pkg.Write);
         WriteMap(pkg, m_strings, pkg.Write);
         WriteMap(pkg, m_vec3s, pkg.Write);
-        WriteMap(pkg, m_quats, pkg.Write);
         WriteMap(pkg, m_zdoids, pkg.Write);
-        WriteMap(pkg, m_bytes, pkg.Write);
     }
 
     internal void Deserialize(ZPackage pkg)
@@ -183,9 +162,7 @@ public partial class ZDO
         ReadMap(pkg, m_floats, pkg.ReadSingle);
         ReadMap(pkg, m_strings, pkg.ReadString);
         ReadMap(pkg, m_vec3s, pkg.ReadVector3);
-        ReadMap(pkg, m_quats, pkg.ReadQuaternion);
         ReadMap(pkg, m_zdoids, pkg.ReadZDOID);
-        ReadMap(pkg, m_bytes, pkg.ReadByteArray);
     }
 
     static void WriteMap<T>(ZPackage pkg, Dictionary<int, T> d, Action<T> write)

@@ -52,8 +52,6 @@ public partial class ZDOMan
 
     public ZDO GetZDO(ZDOID id) => !id.IsNone() && m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
 
-    public int NrOfObjects() => m_objectsByID.Count;
-
     // Every live record (a copy, so callers may create or destroy while walking it).
     public List<ZDO> StandInAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 
@@ -142,9 +140,6 @@ public partial class ZDOMan
         m_sendTimer = 0f;
         foreach (var p in m_peers.ToArray()) SendZDOs(p);
     }
-
-    // Sends at once whatever each peer lacks.
-    public void StandInFlush() { foreach (var p in m_peers.ToArray()) SendZDOs(p); }
 
     void SendZDOs(PeerSync p)
     {

@@ -53,14 +53,6 @@ namespace InfinityHammer
             Selected = null;
         }
 
-        public static void Uninstall()
-        {
-            Chainloader.PluginInfos.Remove(Guid);
-            Terminal.commands.Remove("tool");
-            Terminal.commands.Remove("tool_cmd");
-            Selected = null;
-        }
-
         // The words after the command's own, as typed.
         static string Rest(Terminal.ConsoleEventArgs args) =>
             args.Length < 2 ? "" : args.FullLine.Substring(args.FullLine.IndexOf(' ') + 1).Trim();

@@ -22,7 +22,6 @@ namespace ServerSync
         public readonly ConfigEntry<T> SourceConfig;
         public override ConfigEntryBase BaseConfig => SourceConfig;
         public SyncedConfigEntry(ConfigEntry<T> sourceConfig) { SourceConfig = sourceConfig; }
-        public T Value { get => SourceConfig.Value; set => SourceConfig.Value = value; }
     }
 
     public class ConfigSync

@@ -2,7 +2,6 @@
 // (its styles, palette, scale and drawing helpers) and the text-focus registry. Drawing goes to
 // the IMGUI stand-in, which records it: a window by its title, a dot, fill or outline by colour.
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace SharedUI
@@ -11,15 +10,14 @@ namespace SharedUI
     {
         public sealed class Palette
         {
-            public readonly string Name;
             public readonly Color Bright, Muted, Text, Face, Lit;
-            public Palette(string name, Color bright, Color muted, Color text, Color face, Color lit)
+            public Palette(Color bright, Color muted, Color text, Color face, Color lit)
             {
-                Name = name; Bright = bright; Muted = muted; Text = text; Face = face; Lit = lit;
+                Bright = bright; Muted = muted; Text = text; Face = face; Lit = lit;
             }
         }
 
-        public static readonly Palette Gold = new Palette("Gold",
+        public static readonly Palette Gold = new Palette(
             new Color(1f, 0.85f, 0.45f, 1f), new Color(0.55f, 0.52f, 0.46f, 1f), new Color(0.92f, 0.88f, 0.78f, 1f),
             new Color(0.16f, 0.13f, 0.10f, 0.95f), new Color(0.36f, 0.28f, 0.14f, 0.95f));
 
@@ -114,14 +112,6 @@ namespace SharedUI
     // Which UIs hold the keyboard for typing, so that other mods leave the keys alone.
     public static class UIFocus
     {
-        private static readonly HashSet<string> s_holders = new HashSet<string>(StringComparer.Ordinal);
-
-        public static void SetHasTextFocus(string id, bool hasFocus)
-        {
-            if (id == null) return;
-            if (hasFocus) s_holders.Add(id); else s_holders.Remove(id);
-        }
-
-        public static bool HasTextFocus => s_holders.Count > 0;
+        public static void SetHasTextFocus(string id, bool hasFocus) { }
     }
 }

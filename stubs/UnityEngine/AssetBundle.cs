@@ -59,8 +59,6 @@ namespace UnityEngine
             return Parse(text);
         }
 
-        public static AssetBundle LoadFromMemory(byte[] binary) => binary == null ? null : LoadFromStream(new MemoryStream(binary));
-
         private static AssetBundle Parse(string text)
         {
             string[] lines = text.Replace("\r", "").Split('\n');
@@ -116,15 +114,6 @@ namespace UnityEngine
             var result = new List<T>();
             foreach (Entry e in _entries) if (Load(e) is T found) result.Add(found);
             return result.ToArray();
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-                foreach (Entry e in _entries.Concat(_meshes.Values))
-                    if (e.Loaded != null) DestroyImmediate(e.Loaded);
-            _entries.Clear(); _meshes.Clear();
-            DestroyImmediate(this);
         }
 
         private Object Load(Entry e)

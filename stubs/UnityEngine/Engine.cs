@@ -30,7 +30,6 @@ namespace UnityEngine
         {
             Time.frameCount++;
             Time.deltaTime = dt;
-            Time.unscaledDeltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
             Time.realtimeSinceStartup += dt;
@@ -82,8 +81,8 @@ namespace UnityEngine
 
         // Destroys every object at once (sending OnDisable and OnDestroy), empties the registry and the pending
         // destroys, and sets Random to its first seed. Time and the frame count go on from where they were, as they
-        // do in one run of the game (the plug-in's statics remember times and frames). Host settings (Screen size,
-        // SystemInfo.StandInDevice, Physics.GroundHeight) and the GUI hooks are kept.
+        // do in one run of the game (the plug-in's statics remember times and frames). Host settings
+        // (SystemInfo.StandInDevice, Physics.GroundHeight) and the GUI hooks are kept.
         public static void Reset()
         {
             for (int round = 0; round < 10; round++)
@@ -104,7 +103,7 @@ namespace UnityEngine
             Object.s_DelayedDestroy.Clear();
             Lifecycle.s_Behaviours.Clear();
             lock (Exceptions) Exceptions.Clear();
-            Time.deltaTime = Time.unscaledDeltaTime = 0f;
+            Time.deltaTime = 0f;
             Random.InitState(0);
         }
     }
@@ -114,7 +113,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
     }
@@ -123,17 +121,10 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
     }
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.Error.WriteLine(message);
         public static void LogWarning(object message) => System.Console.Error.WriteLine("Warning: " + message);
         public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => System.Console.Error.WriteLine("Exception: " + exception);
@@ -175,5 +166,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLCore = 17, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
 }

@@ -17,22 +17,18 @@ namespace UnityEngine
 {
     public enum EventType
     {
-        MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5,
-        ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12,
+        MouseDown = 0, MouseUp = 1, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12,
     }
 
     public enum TextAnchor
     {
-        UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4,
-        MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8,
+        UpperLeft = 0, MiddleLeft = 3, MiddleCenter = 4, LowerLeft = 6,
     }
 
     public class Event
     {
         public static Event current { get; set; }
         public EventType type { get; set; }
-        public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public void Use() { if (type != EventType.Layout && type != EventType.Repaint) type = EventType.Used; }
     }
 
@@ -106,10 +102,6 @@ namespace UnityEngine
 
     public sealed class GUISkin
     {
-        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, padding = new RectOffset(3, 3, 3, 3) };
-        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle textField { get; set; } = new GUIStyle { padding = new RectOffset(3, 3, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4) };
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { fixedWidth = 15f, margin = new RectOffset(4, 4, 4, 4) };
     }
 
@@ -436,23 +428,22 @@ namespace UnityEngine
             return s_now != null && s_now.Kind == InputKind.Key && s_now.Key == key;
         }
 
-        // Takes this frame's input: the oldest one queued before this frame (Time.frameCount),
-        // or any queued one when forced (a host running frames itself).
-        private static void Take(bool force = false)
+        // Takes this frame's input: the oldest one queued before this frame (Time.frameCount).
+        private static void Take()
         {
-            if (!force && s_takenFrame == Time.frameCount) return;
+            if (s_takenFrame == Time.frameCount) return;
             s_takenFrame = Time.frameCount;
-            s_now = s_queue.Count > 0 && (force || s_queue.Peek().Frame < Time.frameCount) ? s_queue.Dequeue() : null;
+            s_now = s_queue.Count > 0 && s_queue.Peek().Frame < Time.frameCount ? s_queue.Dequeue() : null;
             s_delivered = false;
         }
 
         // Starts a frame's OnGUI: afterwards NextPass() is called before each OnGUI pass until it
         // returns false, then EndFrame().
-        public static void BeginFrame() => Begin(false);
+        public static void BeginFrame() => Begin();
 
-        private static void Begin(bool force)
+        private static void Begin()
         {
-            Take(force);
+            Take();
             s_passes.Clear();
             if (s_now == null) s_passes.AddRange(new[] { EventType.Layout, EventType.Repaint });
             else if (s_now.Kind == InputKind.Click)
@@ -465,29 +456,16 @@ namespace UnityEngine
 
         public static bool NextPass()
         {
-            if (!s_inFrame) Begin(false);
+            if (!s_inFrame) Begin();
             if (s_pass >= s_passes.Count) { Event.current = null; return false; }
             EventType type = s_passes[s_pass++];
             var e = new Event { type = type };
-            if (type == EventType.KeyDown && s_now != null)
-            {
-                e.keyCode = s_now.Kind == InputKind.Key ? s_now.Key : KeyCode.None;
-                e.character = s_now.Kind == InputKind.Type && s_now.Text.Length > 0 ? s_now.Text[s_now.Text.Length - 1] : '\0';
-            }
             Event.current = e;
             GUI.enabled = true;
             s_controlId = 0; s_buttonMatch = 0; s_lastLabel = null;
             s_pass_records = new List<GUIControl>();
             Layout.BeginPass();
             return true;
-        }
-
-        // Runs a whole frame's passes of one OnGUI (for hosts and tests without the engine loop).
-        public static void RunFrame(Action onGUI)
-        {
-            Begin(true);
-            try { while (NextPass()) onGUI(); }
-            finally { EndFrame(); }
         }
 
         public static void EndFrame()

@@ -12,8 +12,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        HideAndDontSave = 61
     }
 
     public class Object
@@ -73,7 +72,6 @@ namespace UnityEngine
 
         public static bool operator ==(Object x, Object y) => Same(x, y);
         public static bool operator !=(Object x, Object y) => !Same(x, y);
-        public static implicit operator bool(Object exists) => (object)exists != null && !exists.m_Destroyed;
 
         // ---------- destroy ----------
 
@@ -90,7 +88,6 @@ namespace UnityEngine
         }
 
         public static void DestroyImmediate(Object obj) => Lifecycle.DestroyNow(obj);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Lifecycle.DestroyNow(obj);
 
         // There are no scene loads in the stand-in world, so every object already survives them.
         public static void DontDestroyOnLoad(Object target) { }
@@ -267,13 +264,6 @@ namespace UnityEngine
         {
             var found = new List<T>();
             foreach (Object o in Object.LiveSnapshot()) if (o is T t && !o.m_Destroyed) found.Add(t);
-            return found.ToArray();
-        }
-
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            var found = new List<Object>();
-            foreach (Object o in Object.LiveSnapshot()) if (type.IsInstanceOfType(o) && !o.m_Destroyed) found.Add(o);
             return found.ToArray();
         }
     }

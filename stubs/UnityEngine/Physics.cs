@@ -5,20 +5,17 @@ using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1 }
 
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
     }
 
     public static class Physics
     {
         public const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
 
         // The host's choice: the height of the stand-in world's flat ground.
         public static float GroundHeight = 0f;
@@ -39,8 +36,6 @@ namespace UnityEngine
             float distance = above / -d.y;
             if (distance > maxDistance) return false;
             hitInfo.point = new Vector3(origin.x + d.x * distance, GroundHeight, origin.z + d.z * distance);
-            hitInfo.normal = new Vector3(0f, 1f, 0f);
-            hitInfo.distance = distance;
             return true;
         }
 
@@ -63,11 +58,9 @@ namespace UnityEngine
         int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
 
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
 
         public static int GetMask(params string[] layerNames)
         {
@@ -84,7 +77,6 @@ namespace UnityEngine
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Vector3 linearVelocity { get => m_Velocity; set => m_Velocity = value; }
-        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
     }
 
     public class Collider : Component

@@ -7,21 +7,21 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, BlendProbesAndSkybox = 2, Simple = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
 }
 
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
 
     [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0, RealtimeEmissive = 1, BakedEmissive = 2, AnyEmissive = 3, EmissiveIsBlack = 4,
+        EmissiveIsBlack = 4,
     }
 
     public class Texture : Object
@@ -39,8 +39,6 @@ namespace UnityEngine
     {
         private byte[] _data;
         public TextureFormat format { get; private set; }
-        public bool mipChain { get; private set; }
-        public bool linear { get; private set; }
         // How many times Apply uploaded the pixels (a stand-in read-back).
         public int applyCount { get; private set; }
 
@@ -51,7 +49,7 @@ namespace UnityEngine
         {
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D needs a positive size");
             this.width = width; this.height = height;
-            format = textureFormat; this.mipChain = mipChain; this.linear = linear;
+            format = textureFormat;
             _data = new byte[width * height * BytesPerPixel(textureFormat)];
         }
 
@@ -75,14 +73,6 @@ namespace UnityEngine
             // A new buffer each time, so a copy made by Instantiate never shares pixels.
             _data = new byte[_data.Length];
             for (int i = 0; i < colors.Length; i++) Put(i, colors[i]);
-        }
-
-        public Color32[] GetPixels32() => GetPixels32(0);
-        public Color32[] GetPixels32(int miplevel)
-        {
-            Color32[] result = new Color32[width * height];
-            for (int i = 0; i < result.Length; i++) result[i] = Get(i);
-            return result;
         }
 
         private void Put(int i, Color32 c)
@@ -158,8 +148,8 @@ namespace UnityEngine
         }
     }
 
-    // The stand-in's shaders have every property, so HasProperty is always true; values that were
-    // set can be read back with the Get methods.
+    // The stand-in's shaders have every property, so HasProperty is always true; a texture that was
+    // set can be read back with GetTexture.
     public class Material : Object
     {
         private readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
@@ -196,14 +186,10 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) ? t : null;
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(name, out Color c) ? c : default(Color);
         public void SetFloat(string name, float value) => _floats[name] = value;
-        public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetInt(string name, int value) => _floats[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     // Vertex data is stored as given and handed back as copies, as Unity does.
@@ -218,7 +204,6 @@ namespace UnityEngine
         internal int[] BoneOfVertex;
 
         public bool isReadable { get; set; } = true;
-        public bool isDynamic { get; private set; }
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
 
@@ -232,11 +217,10 @@ namespace UnityEngine
             get => (int[])_triangles.Clone();
             set { int[] t = value ?? new int[0]; Check(t, 0, t.Length); _triangles = (int[])t.Clone(); RecalculateBounds(); }
         }
-        public Vector2[] uv { get => GetUVs(0); set { if (value == null) _uvs = new Vector2[8][]; else SetUVs(0, value); } }
         public Color32[] colors32 { get => _colors != null ? (Color32[])_colors.Clone() : new Color32[0]; set => _colors = value != null ? (Color32[])value.Clone() : null; }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])_bindposes.Clone(); set => _bindposes = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0]; }
 
-        public void MarkDynamic() => isDynamic = true;
+        public void MarkDynamic() { }
 
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
@@ -254,7 +238,6 @@ namespace UnityEngine
         }
         public void SetVertices(List<Vector3> inVertices) => SetVertices(inVertices?.ToArray());
 
-        public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, uvs, 0, uvs?.Length ?? 0);
         public void SetUVs(int channel, Vector2[] uvs, int start, int length)
         {
             if (channel < 0 || channel >= _uvs.Length) throw new ArgumentOutOfRangeException(nameof(channel));
@@ -263,7 +246,6 @@ namespace UnityEngine
             all[channel] = Slice(uvs, start, length);
             _uvs = all;
         }
-        public Vector2[] GetUVs(int channel) => _uvs[channel] != null ? (Vector2[])_uvs[channel].Clone() : new Vector2[0];
 
         public void SetColors(Color32[] inColors) => SetColors(inColors, 0, inColors?.Length ?? 0);
         public void SetColors(Color32[] inColors, int start, int length)
@@ -283,7 +265,6 @@ namespace UnityEngine
             _triangles = t;
             if (calculateBounds) RecalculateBounds();
         }
-        public int[] GetTriangles(int submesh) => triangles;
 
         public void RecalculateBounds()
         {
@@ -330,17 +311,12 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
             if (rect.x < 0 || rect.y < 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
                 throw new ArgumentException("Could not create sprite: the rectangle lies outside the texture");
-            return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+            return new Sprite();
         }
     }
 
