@@ -176,9 +176,11 @@ namespace TerroritySmellatory.Tests
             var hit = new HitData();
             hit.m_damage.m_slash = 500f;
             hit.SetAttacker(world.Player);
+            float health = guard.GetHealth();
 
             guard.Damage(hit);
 
+            Assert.Equal(health, guard.GetHealth());
             Assert.False(guard.IsDead());
         }
 
