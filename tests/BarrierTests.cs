@@ -71,7 +71,7 @@ namespace TerroritySmellatory.Tests
 
         private static GameObject[] Showing(string root)
         {
-            GameObject go = GameObject.Find(root);
+            GameObject go = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(o => o.name == root && o.activeInHierarchy);
             if (go == null) return new GameObject[0];
             return Enumerable.Range(0, go.transform.childCount).Select(i => go.transform.GetChild(i).gameObject).Where(g => g.activeSelf).ToArray();
         }

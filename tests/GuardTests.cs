@@ -68,7 +68,7 @@ namespace TerroritySmellatory.Tests
             Assert.Equal(5, guards.Count);
             int Round(float x, float z) => guards.Count(g => Mathf.Abs(Vector3.Distance(g.transform.position, new Vector3(x, g.transform.position.y, z)) - 8f) < 0.01f);
             Assert.Equal(new[] { 2, 2, 1 }, new[] { Round(0f, 0f), Round(100f, 0f), Round(0f, 100f) });
-            Assert.All(guards, g => Assert.Equal("AtgeirIron", g.GetComponent<Humanoid>().m_rightItem.m_dropPrefab.name));
+            Assert.All(guards, g => Assert.Equal("Iron atgeir", g.GetComponent<Humanoid>().m_rightItem.m_shared.m_name));
         }
 
         [Fact]
@@ -249,16 +249,16 @@ namespace TerroritySmellatory.Tests
         public void Guards_built_before_the_item_database_is_filled_are_armed_once_it_is()
         {
             using var world = TestWorld.Start(ZNet.StandInMode.Host);
+            GameObject atgeir = ObjectDB.instance.GetItemPrefab("AtgeirIron");
             // The scene wakes again with no item database: the guards it builds have no atgeir to take up.
             foreach (string name in new[] { Guards.PostedPrefab, Guards.CalledPrefab })
                 Object.DestroyImmediate(ZNetScene.instance.GetPrefab(name));
             StandInWorld.Close();
-            ZNet.StandInOpen(ZNet.StandInMode.Host, world.WorldName);
+            ZNet.StandInOpen(new ZNet.StandInOptions { Mode = ZNet.StandInMode.Host, WorldName = world.WorldName });
             GameObject guard = ZNetScene.instance.GetPrefab(Guards.PostedPrefab);
             Assert.Empty(guard.GetComponent<Humanoid>().m_defaultItems);
 
             // A database wakes empty, then is filled from the one holding the items.
-            GameObject atgeir = StandInWorld.Holder.transform.Find("AtgeirIron").gameObject;
             ObjectDB filled = new GameObject("filled").AddComponent<ObjectDB>();
             filled.m_items.Add(atgeir);
             ObjectDB db = new GameObject("db").AddComponent<ObjectDB>();

@@ -163,9 +163,9 @@ namespace TerroritySmellatory.Tests
             }
             // On the large map, which shows it all, it sits on the circle's middle.
             RectTransform at = NameOf(Map.m_mapImageLarge, "Northlands").rectTransform;
-            Vector2 middle = MapAreas.ToMap(Map, new Vector3(0f, 0f, 300f)) / Map.m_textureSize;
-            Assert.Equal(middle.x, at.anchorMin.x, 4);
-            Assert.Equal(middle.y, at.anchorMin.y, 4);
+            Vector2 middle = MapAreas.ToMap(Map, new Vector3(0f, 0f, 300f));
+            Assert.Equal(middle.x / Map.m_textureSize, at.anchorMin.x, 4);
+            Assert.Equal(middle.y / Map.m_textureSize, at.anchorMin.y, 4);
         }
 
         [Fact]

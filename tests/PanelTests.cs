@@ -144,7 +144,9 @@ namespace TerroritySmellatory.Tests
             Type("Name", "Camp");
             Click("Mark it with the hammer");
             Assert.False(Open);
-            InfinityHammerStandIn.Use(new Vector3(50f, 0f, 0f), "circle", 15f, 15f, 0f);
+            InfinityHammerStandIn.Shape = "circle";
+            InfinityHammerStandIn.Width = InfinityHammerStandIn.Depth = 15f;
+            InfinityHammerStandIn.Use(new Vector3(50f, 0f, 0f));
             TestWorld.Frames(1);
             Assert.Equal("Camp", TerritoryIndex.Find(1).Name);
             Assert.Equal(15f, TerritoryIndex.Find(1).HalfX);
@@ -468,7 +470,9 @@ namespace TerroritySmellatory.Tests
 
         private static void Hammer(float x, float z)
         {
-            InfinityHammerStandIn.Use(new Vector3(x, 0f, z), "circle", 10f, 10f, 0f);
+            InfinityHammerStandIn.Shape = "circle";
+            InfinityHammerStandIn.Width = InfinityHammerStandIn.Depth = 10f;
+            InfinityHammerStandIn.Use(new Vector3(x, 0f, z));
             TestWorld.Frames(1);
         }
 

@@ -202,13 +202,13 @@ namespace TerroritySmellatory.Tests
             me.GetSkills().SetSkillLevel("Run", 20f);
 
             me.StandInKill();
-            Assert.Equal(20f, me.GetSkills().GetSkillLevel("Run"));
+            Assert.Equal(20f, me.GetSkills().StandInLevels["Run"]);
             Assert.Equal(1, Shown("Temple spared your skills"));
 
             me.StandInRespawn();
             me.transform.position = At(100f, 0f);
             me.StandInKill();
-            Assert.Equal(15f, me.GetSkills().GetSkillLevel("Run"));
+            Assert.Equal(15f, me.GetSkills().StandInLevels["Run"]);
         }
 
         [Fact]

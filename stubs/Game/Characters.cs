@@ -159,7 +159,6 @@ public class Humanoid : Character
                 ItemDrop drop = item != null ? item.GetComponent<ItemDrop>() : null;
                 if (drop == null) continue;
                 m_rightItem = drop.m_itemData;
-                m_rightItem.m_dropPrefab = item;
                 return;
             }
     }
@@ -464,7 +463,6 @@ public class Skills : MonoBehaviour
     public float m_deathLowerFactor = 0.25f;
     public readonly Dictionary<string, float> StandInLevels = new Dictionary<string, float>();
 
-    public float GetSkillLevel(string skill) => StandInLevels.TryGetValue(skill, out float level) ? level : 0f;
     public void SetSkillLevel(string skill, float level) => StandInLevels[skill] = Mathf.Max(0f, level);
 
     public void OnDeath()

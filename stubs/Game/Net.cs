@@ -95,10 +95,6 @@ public partial class ZNet : MonoBehaviour
         return instance;
     }
 
-    public static ZNet StandInOpen(StandInMode mode, string worldName = "StandInWorld", string playerName = "Player",
-        long playerId = 0, long worldUid = 0) =>
-        StandInOpen(new StandInOptions { Mode = mode, WorldName = worldName, PlayerName = playerName, PlayerId = playerId, WorldUid = worldUid });
-
     // Leaves the world: its objects go first, then the root (ZNet.OnDestroy and the others run).
     public static void StandInClose()
     {

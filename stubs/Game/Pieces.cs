@@ -217,7 +217,6 @@ public class ItemDrop : MonoBehaviour
             public Attack m_attack = new Attack();   // its swing (a tool's reshapes the ground: m_spawnOnHitTerrain)
         }
         public SharedData m_shared = new SharedData();
-        public GameObject m_dropPrefab;
     }
 
     public ItemData m_itemData = new ItemData();

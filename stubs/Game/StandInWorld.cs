@@ -19,9 +19,6 @@ public static class StandInWorld
     static GameObject s_holder;
     static GameObject s_game;
 
-    // The holder of the prefabs (for a host that adds prefabs of its own to the catalog).
-    public static GameObject Holder => s_holder;
-
     // Opens a world as the game does: prefabs and the item database first (the scene's and the database's
     // Awake see them), then the session, then the player. Returns the local player (null on a dedicated server).
     public static Player Open(Options options)

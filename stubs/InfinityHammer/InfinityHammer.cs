@@ -94,16 +94,6 @@ namespace InfinityHammer
             return true;
         }
 
-        // The same after the player resized, reshaped or turned the area (scroll, the shape key, rotate).
-        public static bool Use(Vector3 spot, string shape, float halfWidth, float halfDepth, float angle)
-        {
-            Shape = shape.ToLowerInvariant();
-            Width = halfWidth;
-            Depth = Shape == "rectangle" ? halfDepth : halfWidth;
-            Angle = angle;
-            return Use(spot);
-        }
-
         public static string Fill(string command, Vector3 spot)
         {
             bool circle = Shape == "circle";

@@ -116,23 +116,6 @@ namespace UnityEngine
             foreach (Transform child in go.m_Transform.m_Children)
                 if (includeInactive || child.m_GameObject.m_ActiveSelf) Collect(child.m_GameObject, list, includeInactive);
         }
-
-        // An active object by name, or by a path "a/b/c" whose first part is any active object's name.
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            string first = name, rest = null;
-            int slash = name.IndexOf('/');
-            if (slash >= 0) { first = name.Substring(0, slash); rest = name.Substring(slash + 1); }
-            foreach (Object o in LiveSnapshot())
-            {
-                if (!(o is GameObject go) || go.m_Destroyed || go.m_Name != first || !go.activeInHierarchy) continue;
-                if (rest == null) return go;
-                Transform t = go.m_Transform.Find(rest);
-                if ((object)t != null && t.m_GameObject.activeInHierarchy) return t.m_GameObject;
-            }
-            return null;
-        }
     }
 
     public class Component : Object
