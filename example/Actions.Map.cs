@@ -46,19 +46,16 @@ namespace TerroritySmellatory.Example
 
             // Listed in the order they are drawn: each outline over those before it, a name alone last.
             Graphic[] graphics = image.GetComponentsInChildren<Graphic>(true);
-            int DrawnAt(TextMeshProUGUI n)
-            {
-                int at = Array.FindIndex(graphics, g => g.name == "TS_MapArea_" + n.name.Substring("TS_MapName_".Length));
-                return at < 0 ? int.MaxValue : at;
-            }
-            foreach (TextMeshProUGUI name in image.GetComponentsInChildren<TextMeshProUGUI>(true).OrderBy(DrawnAt))
+            Graphic OutlineOf(TextMeshProUGUI n) => graphics.FirstOrDefault(g => g.name == "TS_MapArea_" + n.name.Substring("TS_MapName_".Length));
+            foreach (TextMeshProUGUI name in image.GetComponentsInChildren<TextMeshProUGUI>(true)
+                .OrderBy(n => OutlineOf(n) is Graphic g ? Array.IndexOf(graphics, g) : int.MaxValue))
             {
                 string id = name.name.Substring("TS_MapName_".Length);
                 RectTransform at = name.rectTransform;
                 string place = name.gameObject.activeSelf
                     ? "shown at (" + P(at.anchorMin.x) + ", " + P(at.anchorMin.y) + ") of the window" + (at.pivot.y == 0f ? ", over its outline" : ", centred")
                     : "not shown";
-                Graphic outline = graphics.FirstOrDefault(g => g.name == "TS_MapArea_" + id);
+                Graphic outline = OutlineOf(name);
                 string drawn = "no outline (name only)";
                 if (outline != null)
                 {

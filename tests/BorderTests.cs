@@ -22,9 +22,11 @@ namespace TerroritySmellatory.Tests
             if (TerritoryPanel.IsOpen) TerritoryPanel.Close();
         }
 
+        private static Territory Keep(TerritoryFlags flags) => new Territory { Name = "Keep", Y = 32f, HalfX = 20f, HalfZ = 20f, Flags = flags };
+
         private static Territory Claim(TerritoryFlags flags)
         {
-            Assert.True(TerritoryClient.Send(RequestOp.Create, new Territory { Name = "Keep", Y = 32f, HalfX = 20f, HalfZ = 20f, Flags = flags }));
+            Assert.True(TerritoryClient.Send(RequestOp.Create, Keep(flags)));
             TestWorld.Frames(1);
             return TerritoryIndex.All.Single();
         }
@@ -32,7 +34,8 @@ namespace TerroritySmellatory.Tests
         // The server's list as a client gets it: the same territory without the border rule, and whether this player is an admin.
         private static void ListFromServer(bool admin, int revision)
         {
-            var keep = new Territory { Id = 1, Name = "Keep", Y = 32f, HalfX = 20f, HalfZ = 20f, Flags = TerritoryFlags.NoMonsterSpawns };
+            Territory keep = Keep(TerritoryFlags.NoMonsterSpawns);
+            keep.Id = 1;
             TerritoryClient.OnSnapshot(null, new ZPackage(Protocol.WriteSnapshot(1L, revision, admin, false, new[] { keep }, null).GetArray()));
         }
 
