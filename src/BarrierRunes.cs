@@ -67,6 +67,12 @@ namespace TerroritySmellatory
                 }
                 Material material = BarrierMaterials.Create("TS_BarrierRunes", null, false);
                 created.Add(material);
+                // The last set, whatever of it is still alive, goes now: HideAndDontSave objects
+                // are never unloaded on their own.
+                if (_sprites != null)
+                    foreach (Sprite old in _sprites)
+                        if (Alive(old)) { if (Alive(old.texture)) UnityEngine.Object.Destroy(old.texture); UnityEngine.Object.Destroy(old); }
+                if (Alive(_material)) UnityEngine.Object.Destroy(_material);
                 _sprites = sprites; _material = material;
             }
             catch

@@ -217,7 +217,7 @@ namespace TerroritySmellatory {
         }
 
         private static bool Load() {
-            if (s_bundle != null) return true;
+            if (s_bundle != null) return s_available.Contains(MaleBody);
             if (s_tried) return false;
             s_tried = true;
             try {

@@ -147,8 +147,8 @@ namespace TerroritySmellatory
             model.SetActive(true);
             // The model takes the offset and turn of the item's `equipoffset` child, or none when
             // there is none.
-            model.transform.localPosition = equip != null ? equip.position : Vector3.zero;
-            model.transform.localRotation = equip != null ? equip.rotation : Quaternion.identity;
+            model.transform.localPosition = equip != null ? equip.localPosition : Vector3.zero;
+            model.transform.localRotation = equip != null ? equip.localRotation : Quaternion.identity;
             foreach (var c in model.GetComponentsInChildren<Collider>(true)) c.enabled = false;
             // `equiped` holds the part shown while the item is wielded.
             var equiped = model.transform.Find("equiped");

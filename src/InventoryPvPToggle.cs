@@ -127,15 +127,16 @@ internal static class Sanctuary
             man.RemoveStatusEffect(Hash, true);
     }
 
-    // The tooltip is cached against the territory object it was last built for.
+    // The tooltip is cached against the territory object and revision it was last built for.
     private static string _tooltip = "";
     private static Territory _tooltipFor;
+    private static int _tooltipRevision;
 
     private static string Tooltip(Territory t)
     {
-        // The cache compares object references only. The same Territory object reuses its text
-        // even if its owner or feature lines have since changed; a different object rebuilds it.
-        if (t == _tooltipFor)
+        // The same Territory object at the same revision reuses its text; a different object or
+        // a new revision, whose owner or feature lines may have changed, rebuilds it.
+        if (t == _tooltipFor && t.Revision == _tooltipRevision)
             return _tooltip;
         var sb = new System.Text.StringBuilder();
         if (!string.IsNullOrEmpty(t.OwnerName))
@@ -152,6 +153,7 @@ internal static class Sanctuary
                 sb.Append(line).Append('\n');
             }
         _tooltipFor = t;
+        _tooltipRevision = t.Revision;
         // This drops the last newline. With no owner and no remaining lines, the tooltip is empty.
         _tooltip = sb.ToString().TrimEnd('\n');
         return _tooltip;

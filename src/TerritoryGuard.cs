@@ -326,9 +326,13 @@ internal sealed class TerritoryGuard : MonoBehaviour, Interactable
     {
         Say(words);
         // The rising count changes the value even when the same words repeat, so replicas
-        // comparing whole strings still show it.
+        // comparing whole strings still show it. It goes on from the stored shout's, which may
+        // be from before a reload or from another owner.
+        ZDO zdo = _nview.GetZDO();
+        string last = zdo.GetString(ShoutKey, "");
+        int.TryParse(last.Substring(0, Math.Max(0, last.IndexOf('|'))), out _shoutCount);
         string value = ++_shoutCount + "|" + words;
-        _nview.GetZDO().Set(ShoutKey, value);
+        zdo.Set(ShoutKey, value);
         _shownShout = value;
     }
 

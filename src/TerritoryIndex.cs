@@ -57,9 +57,12 @@ internal static class TerritoryIndex
         LocalRevision++;
 
         // Listeners are read-only mirrors, so a throwing one is only logged; one UI refresh must
-        // not be able to break the caller that replaced the cache.
-        try { Changed?.Invoke(); }
-        catch (Exception e) { Plugin.Log.LogError($"A territory-change listener threw (non-fatal): {e}"); }
+        // not be able to break the caller that replaced the cache, nor the listeners after it.
+        foreach (Action listener in Changed?.GetInvocationList() ?? Array.Empty<Delegate>())
+        {
+            try { listener(); }
+            catch (Exception e) { Plugin.Log.LogError($"A territory-change listener threw (non-fatal): {e}"); }
+        }
     }
 
     public static void Clear()

@@ -316,8 +316,10 @@ namespace UnityEngine
             if (texture == null) throw new ArgumentNullException(nameof(texture));
             if (rect.x < 0 || rect.y < 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
                 throw new ArgumentException("Could not create sprite: the rectangle lies outside the texture");
-            return new Sprite();
+            return new Sprite { texture = texture };
         }
+
+        public Texture2D texture { get; private set; }
     }
 
     public class Renderer : Component
