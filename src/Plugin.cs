@@ -29,10 +29,10 @@ namespace TerroritySmellatory
             _harmony = new Harmony(Guid);
             // One class that fails to bind (an IL change in a game update, say) must not
             // take the other patches with it, so each class is bound on its own.
-            var bound = PatchIsolated();
+            var failed = PatchIsolated();
             Commands.Register();
             Log.LogInfo(Name + " 0.5.2 loaded" +
-                (bound > 0 ? string.Format(" - {0} patch class(es) failed to bind, see errors above.", bound) : "."));
+                (failed > 0 ? string.Format(" - {0} patch class(es) failed to bind, see errors above.", failed) : "."));
         }
 
         private void Start()
@@ -47,7 +47,7 @@ namespace TerroritySmellatory
         /// </summary>
         private int PatchIsolated()
         {
-            var bound = 0;
+            var failed = 0;
             foreach (var type in AccessTools.GetTypesFromAssembly(Assembly.GetExecutingAssembly()))
             {
                 // Harmony runs a static Prepare of any class it is given, so a helper's own Prepare
@@ -63,11 +63,11 @@ namespace TerroritySmellatory
                 }
                 catch (Exception ex)
                 {
-                    bound++;
+                    failed++;
                     Log.LogError(string.Format("Patch class {0} failed to bind; that feature is off this session. {1}", type.FullName, ex));
                 }
             }
-            return bound;
+            return failed;
         }
 
         // Each tick is independent: one throwing must not stop the others from
