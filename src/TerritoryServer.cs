@@ -208,7 +208,7 @@ namespace TerroritySmellatory
             float now = Time.realtimeSinceStartup;
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             {
-                if ((object)peer?.m_rpc == null || !_peers.TryGetValue(peer.m_uid, out PeerState st)
+                if (peer?.m_rpc == null || !_peers.TryGetValue(peer.m_uid, out PeerState st)
                     || st.Outgoing == null) continue;
                 try
                 {
