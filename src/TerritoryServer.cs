@@ -353,8 +353,8 @@ namespace TerroritySmellatory
 
         private static void Create(ZNetPeer peer, Protocol.Request req, string who)
         {
-            Territory ground = req.Record;
-            if (ground == null) { Reply(peer, req.RequestId, false, "The request carried no territory."); return; }
+            Territory territory = req.Record;
+            if (territory == null) { Reply(peer, req.RequestId, false, "The request carried no territory."); return; }
 
             // A client building its own request gives up that safety, so the limits are checked here too.
             if (TerritoryStore.Territories.Count >= TSConfig.MaxTerritories.Value)
@@ -363,37 +363,37 @@ namespace TerroritySmellatory
                 return;
             }
             // PartsAllowed sends its own refusal, so the request just ends here.
-            if (ground.PartCount > 1 && !PartsAllowed(peer, req)) return;
-            if (ground.PartCount > TSConfig.MaxParts.Value)
+            if (territory.PartCount > 1 && !PartsAllowed(peer, req)) return;
+            if (territory.PartCount > TSConfig.MaxParts.Value)
             {
-                Reply(peer, req.RequestId, false, $"A territory may have at most {TSConfig.MaxParts.Value} parts (server setting MaxParts); this one has {ground.PartCount}.");
+                Reply(peer, req.RequestId, false, $"A territory may have at most {TSConfig.MaxParts.Value} parts (server setting MaxParts); this one has {territory.PartCount}.");
                 return;
             }
 
-            string error = TerritoryEdits.PrepareNew(TerritoryStore.Territories, TerritoryIndex.All, ground, TSConfig.MaxHalfExtent.Value);
+            string error = TerritoryEdits.PrepareNew(TerritoryStore.Territories, TerritoryIndex.All, territory, TSConfig.MaxHalfExtent.Value);
             if (error != null) { Reply(peer, req.RequestId, false, error); return; }
 
-            ground.CreatedBy = who;
-            ground.CreatedTicks = DateTime.UtcNow.Ticks;
-            ground.Revision = 1;
+            territory.CreatedBy = who;
+            territory.CreatedTicks = DateTime.UtcNow.Ticks;
+            territory.Revision = 1;
 
-            TerritoryStore.Add(ground);
+            TerritoryStore.Add(territory);
             // The default name uses the Id, which the territory only has once Add has run.
-            if (string.IsNullOrEmpty(ground.Name)) ground.Name = $"Territory {ground.Id}";
+            if (string.IsNullOrEmpty(territory.Name)) territory.Name = $"Territory {territory.Id}";
 
             if (!Commit(peer, req, out string saveError))
             {
                 // A failed save undoes the Add, leaving the store as it was before the request.
-                TerritoryStore.Remove(ground.Id);
+                TerritoryStore.Remove(territory.Id);
                 Reply(peer, req.RequestId, false, saveError);
                 return;
             }
             // A ParentId above 0 means the new territory sits inside another one.
-            string where = ground.ParentId > 0
-                ? $", inside #{ground.ParentId} '{TerritoryStore.Get(ground.ParentId)?.DisplayName}'"
+            string where = territory.ParentId > 0
+                ? $", inside #{territory.ParentId} '{TerritoryStore.Get(territory.ParentId)?.DisplayName}'"
                 : "";
-            Plugin.Log.LogInfo($"{who} created territory #{ground.Id} '{ground.Name}' ({ground.Ground.Describe()}) at {Pos(ground)}{where}.");
-            Reply(peer, req.RequestId, true, $"Created #{ground.Id} '{ground.Name}' ({ground.Ground.Describe()}){where}.", ground.Id);
+            Plugin.Log.LogInfo($"{who} created territory #{territory.Id} '{territory.Name}' ({territory.Ground.Describe()}) at {Pos(territory)}{where}.");
+            Reply(peer, req.RequestId, true, $"Created #{territory.Id} '{territory.Name}' ({territory.Ground.Describe()}){where}.", territory.Id);
         }
 
         private static void Update(ZNetPeer peer, Protocol.Request req, string who)
