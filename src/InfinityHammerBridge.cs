@@ -378,7 +378,7 @@ namespace TerroritySmellatory
             // "12.35" and 30 becomes "30".
             string size = TSConfig.HammerInitialSize.Value.ToString("0.##", CultureInfo.InvariantCulture);
             // This value only fills the description text of the combine tool below.
-            string secs = 15f
+            string secs = Commands.CombineSeconds
                 .ToString("0", CultureInfo.InvariantCulture);
 
             // Lines end in "\n" only. The marker line has text after it but still passes the
