@@ -378,16 +378,16 @@ public readonly struct TerritoryGround
         {
             // The chord half-width is √(r² − dz²); radius 5 at 3 from the centre gives a span of
             // ±4 about CenterX. A negative value under the root means the row misses the circle.
-            var dz0 = z - s.CenterZ;
-            var under = s.HalfX * s.HalfX - dz0 * dz0;
+            var dz = z - s.CenterZ;
+            var under = s.HalfX * s.HalfX - dz * dz;
             if (under < 0f)
             {
                 return false;
             }
 
-            var half0 = Mathf.Sqrt(under);
-            fromX = s.CenterX - half0;
-            toX = s.CenterX + half0;
+            var half = Mathf.Sqrt(under);
+            fromX = s.CenterX - half;
+            toX = s.CenterX + half;
             return true;
         }
 
