@@ -272,18 +272,18 @@ public readonly struct TerritoryGround
         while (next < active)
         {
             var bottom = lo[next];
-            var merge = hi[order[next]];
+            var top = hi[order[next]];
             var live = 0;
 
             // Gather every part whose z range overlaps the band, growing the band as parts join.
-            while (next < active && (live == 0 || lo[next] <= merge))
+            while (next < active && (live == 0 || lo[next] <= top))
             {
                 open[live++] = order[next];
-                merge = Mathf.Max(merge, hi[order[next]]);
+                top = Mathf.Max(top, hi[order[next]]);
                 next++;
             }
 
-            var height = merge - bottom;
+            var height = top - bottom;
             if (height > 0f)
             {
                 // Centre-sampled rows.
