@@ -38,9 +38,9 @@ namespace TerroritySmellatory
                     int bit = row + x;
                     // bit >> 5 picks the word and bit & 31 the bit within it, lowest bit first.
                     // For example, bit 37 is word 1, bit 5.
-                    int mine = (self[bit >> 5] | others[bit >> 5]) >> (bit & 31);
+                    int seen = (self[bit >> 5] | others[bit >> 5]) >> (bit & 31);
                     // dest is indexed like the bits, so it must hold size * size bytes.
-                    dest[bit] = (mine & 1) != 0 ? Covered : Fogged;
+                    dest[bit] = (seen & 1) != 0 ? Covered : Fogged;
                 }
             }
         }
