@@ -268,17 +268,17 @@ namespace TerroritySmellatory
             _shapes.Clear();
             if (parts == null) { return; }
 
-            float rim0 = (float)(rim * scale), feather0 = (float)(feather * scale);
+            float scaledRim = (float)(rim * scale), scaledFeather = (float)(feather * scale);
 
             for (int i = 0; i < parts.Count; i++)
             {
-                Shape shape = Prepare(parts[i], rim0, feather0, scale);
+                Shape shape = Prepare(parts[i], scaledRim, scaledFeather, scale);
                 if (shape != null) { _shapes.Add(shape); }
             }
 
             // How far in from a ring's edge seams and joins are looked for.
-            _step = Math.Max(float.IsNaN(feather0) || float.IsInfinity(feather0)
-                ? 0.0 : feather0 * 0.5, 1e-3 * scale);
+            _step = Math.Max(float.IsNaN(scaledFeather) || float.IsInfinity(scaledFeather)
+                ? 0.0 : scaledFeather * 0.5, 1e-3 * scale);
 
             // Emit multiplies by this to return to game units.
             _unscale = 1.0 / scale;
