@@ -100,13 +100,13 @@ namespace TerroritySmellatory
             public double Cos, Sin;
             public double[] LX = new double[0], LY = new double[0];   // four loops of N corners
                                                                       // in common units, centre last
-            public readonly double[] Rx = new double[4];                // each loop's semi axes
-            public readonly double[] Ry = new double[4];
+            public readonly double[] Rx = new double[Loops];            // each loop's semi axes
+            public readonly double[] Ry = new double[Loops];
             /// <summary>
             /// S and F hold 1 or 0 for each loop, from the kind Prepare reads.
             /// </summary>
-            public readonly float[] S = new float[4];      // each loop's solid and fill weights
-            public readonly float[] F = new float[4];
+            public readonly float[] S = new float[Loops];  // each loop's solid and fill weights
+            public readonly float[] F = new float[Loops];
             public readonly Poly Feather = new Poly();
             public readonly Poly True = new Poly();
 
