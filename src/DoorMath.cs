@@ -76,9 +76,8 @@ namespace TerroritySmellatory
                 return false;
             }
 
-            float radius = clearance;
             // Squared distances are compared, inclusive of the edge, so no root is taken.
-            float reach = radius * radius;
+            float reach = clearance * clearance;
             for (int i = 0; i < players.Count; i++)
             {
                 Vector3 p = players[i];
