@@ -53,7 +53,7 @@ namespace TerroritySmellatory
             var notch = For(rule);
             // ForcedOn or ForcedOff always decides. Any other rule defers to pvpChangedTo, which
             // may be null for no line.
-            return notch != NotchMark.None ? (bool?)(notch == NotchMark.On) : pvpChangedTo;
+            return notch != NotchMark.None ? notch == NotchMark.On : pvpChangedTo;
         }
 
         internal static string WithPvPLine(string text, bool? pvpOn)
