@@ -87,17 +87,17 @@ namespace TerroritySmellatory
         {
             governing = TerritoryIndex.GoverningAt(position);
             current = null;
-            bool reachable = false;
+            bool governingFirst = false;
             if (_effective != 0)
             {
                 var all = TerritoryIndex.All;
-                // The loop stops once current is found, so reachable is true only when governing
+                // The loop stops once current is found, so governingFirst is true only when governing
                 // comes before current in All. That order is what "outranks" means here.
                 for (int i = 0; i < all.Count && current == null; i++)
                 {
                     if (all[i] == governing)
                     {
-                        reachable = true;
+                        governingFirst = true;
                     }
                     if (all[i].Id == _effective)
                     {
@@ -114,13 +114,13 @@ namespace TerroritySmellatory
                 Governing = governing != null ? governing.Id : 0,
                 GoverningAnnounces = governing != null && governing.Has(TerritoryFlags.Announce),
                 GoverningOutranks = governing != null && current != null && governing != current
-                                    && reachable,
+                                    && governingFirst,
                 GoverningEnclosesEffective = governing != null && current != null
-                                             && governing != current && !reachable
+                                             && governing != current && !governingFirst
                                              && (governing.Ground.Contains(current.Center)
                                                  || TerritoryIndex.IsInside(current.Id, governing.Id)),
                 GoverningInsideEffective = governing != null && current != null && governing != current
-                                           && reachable
+                                           && governingFirst
                                            && (current.Ground.Contains(governing.Center)
                                                || TerritoryIndex.IsInside(governing.Id, current.Id)),
                 Outside = current != null ? current.Ground.DistanceOutside(position) : float.PositiveInfinity,
