@@ -198,7 +198,7 @@ namespace TerroritySmellatory
             {
                 return;
             }
-            // The support returns.
+            // Stepping back out of an inner territory into an enclosing one already welcomed is a return.
             bool returned = look.GoverningEnclosesEffective && _seen.Contains(next);
             if (next != 0 && look.GoverningAnnounces && !returned)
             {
