@@ -151,7 +151,7 @@ internal static class Barrier
         for (int i = 0; i < _near.Count; i++)
         {
             Zone z = _near[i];
-            float reachIn = 14f;
+            float reachIn = BarrierMath.TrackMargin;
             // The cheap box test with a 14 m margin runs before the exact reach test.
             if (p.x < z.MinX - reachIn || p.x > z.MaxX + reachIn || p.z < z.MinZ - reachIn || p.z > z.MaxZ + reachIn) continue;
             if (BarrierMath.WithinReach(z.Ground, p, reachIn)) _reach[reaching++] = z;
@@ -248,13 +248,13 @@ internal static class Barrier
 
     private static void Enforce(Character c, Track t, Zone hit, int stopCount, bool isPlayer, bool isLocal, Vector3 p, float now)
     {
-        HoldKind kind = BarrierMath.Decide(hit.Ground, hit.Pockets, t.HaveLast, t.Last, now - t.LastAt, p, 0.75f, out Vector3 to);
+        HoldKind kind = BarrierMath.Decide(hit.Ground, hit.Pockets, t.HaveLast, t.Last, now - t.LastAt, p, BarrierMath.ExitMargin, out Vector3 to);
         if (kind == HoldKind.Free) return;
         // a resting place that another stopping zone governs is moved outside every stopping zone at once (one zone at a time can hand it back and forth between two that overlap), and the move becomes an eviction
         for (int k = 0; k < stopCount; k++)
         {
             if (!_stop[k].Governs(to)) continue;
-            to = BarrierMath.NearestOutside(StopGround(stopCount), p, 0.75f);
+            to = BarrierMath.NearestOutside(StopGround(stopCount), p, BarrierMath.ExitMargin);
             kind = HoldKind.Evict;
             break;
         }
@@ -349,7 +349,7 @@ internal static class Barrier
         t.Dwell = BarrierMath.AdvanceDwell(t.Dwell, pressing, dt);
         if (!pressing) return;
         // A remote player must press for 0.35 s of built-up dwell before it flares.
-        if (remotePlayer && t.Dwell < 0.35f) return;
+        if (remotePlayer && t.Dwell < BarrierMath.RemotePlayerDwell) return;
         if (BarrierMath.FlareDue(ref t.NextFlare, now)) Flare(c, best, bestOut, BarrierMath.Strength(inward));
     }
 
