@@ -265,14 +265,14 @@ namespace TerroritySmellatory
                 if (!Alive(_texture))
                 {
                     byte[] bytes = BarrierPattern.TextureBytes();
-                    Color32[] pixels = new Color32[256 * 256];
+                    Color32[] pixels = new Color32[BarrierPattern.TexSize * BarrierPattern.TexSize];
                     for (int i = 0; i < pixels.Length; i++)
                     {
-                        // TextureBytes must hold at least 256*256*4 bytes, four per pixel in R, G,
+                        // TextureBytes must hold at least TexSize*TexSize*4 bytes, four per pixel in R, G,
                         // B, A order.
                         pixels[i] = new Color32(bytes[i * 4], bytes[i * 4 + 1], bytes[i * 4 + 2], bytes[i * 4 + 3]);
                     }
-                    Texture2D texture = new Texture2D(256, 256,
+                    Texture2D texture = new Texture2D(BarrierPattern.TexSize, BarrierPattern.TexSize,
                         TextureFormat.RGBA32, true);
                     texture.name = "TS_BarrierLattice";
                     // Repeat wraps UVs outside 0..1 rather than clamping them to the edge.
@@ -727,12 +727,12 @@ namespace TerroritySmellatory
 
         /// <summary>
         /// These are shared scratch buffers for every patch's Layout, and the mesh setters copy out
-        /// of them. VertexCount must stay at or below 2091 and Triangles must write at most 24000
-        /// indices, the same 2091 that sizes the per-patch arrays in Create.
+        /// of them. VertexCount must stay at or below MaxVertices and Triangles must write at most
+        /// MaxIndices indices, the same MaxVertices that sizes the per-patch arrays in Create.
         /// </summary>
-        private static readonly Vector3[] Verts = new Vector3[2091];
-        private static readonly Vector2[] Uvs = new Vector2[2091];
-        private static readonly int[] Tris = new int[24000];
+        private static readonly Vector3[] Verts = new Vector3[BarrierPattern.MaxVertices];
+        private static readonly Vector2[] Uvs = new Vector2[BarrierPattern.MaxVertices];
+        private static readonly int[] Tris = new int[BarrierPattern.MaxIndices];
 
         private Mesh _mesh;
         private int _count;
@@ -761,10 +761,10 @@ namespace TerroritySmellatory
             p.Renderer.receiveShadows = false;
             p.Renderer.lightProbeUsage = LightProbeUsage.Off;
             p.Renderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
-            p._colors = new Color32[2091];
-            p._distance = new float[2091];
-            p._mask = new float[2091];
-            p._seed = new int[2091];
+            p._colors = new Color32[BarrierPattern.MaxVertices];
+            p._distance = new float[BarrierPattern.MaxVertices];
+            p._mask = new float[BarrierPattern.MaxVertices];
+            p._seed = new int[BarrierPattern.MaxVertices];
             return p;
         }
 
@@ -846,7 +846,7 @@ namespace TerroritySmellatory
                 // The 1.2 s fade.
                 float t = Time.time - Born;
                 // Retire hides the patch and pools it, so nothing is painted after this.
-                if (t >= 1.2f)
+                if (t >= BarrierPattern.Lifetime)
                 {
                     BarrierFlare.Retire(this);
                     return;
