@@ -479,7 +479,7 @@ namespace TerroritySmellatory
     {
         // 0 additive with brightness in alpha, 1 One/One with brightness in
         // colour, 2 alpha blend.
-        internal static int Mode = 1;
+        internal static int Mode = BarrierPattern.ModeAdditiveOne;
 
         private static Shader _shader;
         private static bool _logged;
@@ -570,7 +570,7 @@ namespace TerroritySmellatory
             // has blend properties.
             if (name2.Contains("additive"))
             {
-                Mode = 0;
+                Mode = BarrierPattern.ModeAdditiveAlpha;
                 how = "additive, brightness in alpha";
             }
             else if (hasBlend)
@@ -581,14 +581,14 @@ namespace TerroritySmellatory
                 material.DisableKeyword("_ALPHATEST_ON");
                 material.EnableKeyword("_ALPHABLEND_ON");
                 material.DisableKeyword("_ALPHAPREMULTIPLY_ON");
-                Mode = 1;
+                Mode = BarrierPattern.ModeAdditiveOne;
                 how = "additive One/One, brightness in colour";
             }
             else
             {
                 // "additive" was ruled out above, so this catches other names containing "add".
-                Mode = name2.Contains("add") ? 0 : 2;
-                how = Mode == 2 ? "alpha-blended fallback, a translucent pane" : "additive, brightness in alpha";
+                Mode = name2.Contains("add") ? BarrierPattern.ModeAdditiveAlpha : BarrierPattern.ModeBlend;
+                how = Mode == BarrierPattern.ModeBlend ? "alpha-blended fallback, a translucent pane" : "additive, brightness in alpha";
             }
             if (material.HasProperty("_ZWrite"))
             {
