@@ -563,12 +563,12 @@ namespace TerroritySmellatory
             // An additive shader keeps its blend; one with blend properties
             // is forced to One/One so the brightness lives in the colour;
             // anything else falls back to its own blend.
-            string name2 = shader.name.ToLowerInvariant();
+            string shaderName = shader.name.ToLowerInvariant();
             bool hasBlend = material.HasProperty("_SrcBlend") && material.HasProperty("_DstBlend");
             string how;
             // The name is checked first, so an additive shader keeps its own blend even when it
             // has blend properties.
-            if (name2.Contains("additive"))
+            if (shaderName.Contains("additive"))
             {
                 Mode = BarrierPattern.ModeAdditiveAlpha;
                 how = "additive, brightness in alpha";
@@ -587,7 +587,7 @@ namespace TerroritySmellatory
             else
             {
                 // "additive" was ruled out above, so this catches other names containing "add".
-                Mode = name2.Contains("add") ? BarrierPattern.ModeAdditiveAlpha : BarrierPattern.ModeBlend;
+                Mode = shaderName.Contains("add") ? BarrierPattern.ModeAdditiveAlpha : BarrierPattern.ModeBlend;
                 how = Mode == BarrierPattern.ModeBlend ? "alpha-blended fallback, a translucent pane" : "additive, brightness in alpha";
             }
             if (material.HasProperty("_ZWrite"))
