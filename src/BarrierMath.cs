@@ -681,9 +681,9 @@ namespace TerroritySmellatory
                     : new Vector3(0f, 0f, a.z >= 0f ? 1f : -1f);
             }
 
-            Vector3 ln2 = Quaternion.Euler(0f, s.Yaw, 0f) * lo;
-            nx = ln2.x;
-            nz = ln2.z;
+            Vector3 wn = Quaternion.Euler(0f, s.Yaw, 0f) * lo;
+            nx = wn.x;
+            nz = wn.z;
             return true;
         }
 
