@@ -449,7 +449,7 @@ namespace TerroritySmellatory
             float cx, cy, cedge;
             int r;
             Cell(u + k.OffX, v + k.OffY, out q, out r, out cx, out cy, out cedge);
-            cellSeed = (int)(q * 7919 + r * 104729);
+            cellSeed = q * 7919 + r * 104729;
         }
 
         /// <summary>
