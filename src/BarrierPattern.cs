@@ -215,11 +215,11 @@ namespace TerroritySmellatory
             // texture repeats without a seam.
             float y = (py + 0.5f) / TexSize * TileH;
 
-            int q, r2;
+            int q, row;
             float cx, cy, edge;
-            Cell(x, y, out q, out r2, out cx, out cy, out edge);
+            Cell(x, y, out q, out row, out cx, out cy, out edge);
 
-            int slot = TileSlot(q, r2);
+            int slot = TileSlot(q, row);
 
             // Sharp rim
             float rim = 1f - Smooth(0.008f, 0.024f, edge);
