@@ -46,10 +46,6 @@ namespace TerroritySmellatory
         // ---- flash ---------------------------------------------------------
 
         internal const float Lifetime = 1.2f;
-        /// <summary>
-        /// Also used as a plain factor for the rim band in Pixel, the dome width in MakeLook and
-        /// the burst radius in Field.
-        /// </summary>
         internal const float RingTime = 0.4f;
 
         internal const int ModeAdditiveAlpha = 0;
@@ -225,7 +221,7 @@ namespace TerroritySmellatory
             float rim = 1f - Smooth(0.008f, 0.024f, edge);
 
             // Softer band inside the rim, a thin tick line and an inner wash.
-            float ring = RingTime * (1f - Smooth(0.02f, 0.09f, edge));
+            float ring = 0.4f * (1f - Smooth(0.02f, 0.09f, edge));
             float tick = 0.26f * Bump(Math.Abs(edge - 0.085f) / 0.012f);
             float wash = 0.24f * (1f - Smooth(0.0f, 0.17f, edge));
             // Seeded by slot, so each cell gets a base of 0.16 to 0.21 that is the same in every
@@ -342,9 +338,8 @@ namespace TerroritySmellatory
                 float k01 = d / reach;
                 // This inverts RingRadius. Solving k01 = u(1.3 - 0.3u) gives u = (1.3 - sqrt(1.69
                 // - 1.2 k01)) / 0.6, so delayF is when the ring front reaches d: 0 at the impact
-                // and 0.4 at reach. Lifetime and Skirt supply the 1.2 and 0.6 by value, and a
-                // Lifetime above 1.69 would make the root NaN.
-                delayF = RingTime * (1.3f - (float)Math.Sqrt(1.69f - Lifetime * Clamp01(k01))) / Skirt;
+                // and 0.4 at reach.
+                delayF = RingTime * (1.3f - (float)Math.Sqrt(1.69f - 1.2f * Clamp01(k01))) / 0.6f;
                 float te = t - delayF;
                 // Peaks at 0.34 on release, is halved toward reach, and is gone 0.75 s later.
                 if (te > 0f) onset = 0.34f * (1f - Smooth(0f, 0.75f, te)) * (1f - 0.5f * d / reach);
@@ -356,17 +351,16 @@ namespace TerroritySmellatory
             onset *= front;
 
             // Short, hot burst at the origin.
-            float rF = RingTime * k.Strength + 0.55f;
+            float rF = 0.4f * k.Strength + 0.55f;
             float burst = 1.4f * Bump(d / rF) * (1f - Smooth(0f, 0.3f, t));
 
             // Faint core around the impact point.
             float core = 0.1f * Bump(d / (reach * 1.35f));
 
 
-            // The 1.5 ring weight comes from RuneLifetime, and the 0.6 heat weight below comes
-            // from Skirt. heat is not scaled by env or Gain.
-            intensity = Clamp01((core + RuneLifetime * onda + onset + burst) * env * k.Gain);
-            heat = Clamp01(0.85f * burst + Skirt*onda + 0.15f * onset);
+            // heat is not scaled by env or Gain.
+            intensity = Clamp01((core + 1.5f * onda + onset + burst) * env * k.Gain);
+            heat = Clamp01(0.85f * burst + 0.6f * onda + 0.15f * onset);
         }
 
         // ---- Shared shape -------------------------------------------------
@@ -389,7 +383,7 @@ namespace TerroritySmellatory
             Look d = new Look();
             d.Strength = stre;
             d.Gain = 0.75f + 0.5f * stre;
-            d.Width = 6f * (0.8f + RingTime * stre);
+            d.Width = 6f * (0.8f + 0.4f * stre);
             // Worked: height 1.8 gives 2.88, raised to 3, then 3.75 at full strength; the result
             // is capped at 11.
             d.Height = Math.Min(11f, Math.Max(3f, hA * 1.6f) * (1f + 0.25f * stre));
