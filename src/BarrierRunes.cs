@@ -26,7 +26,7 @@ namespace TerroritySmellatory
         /// <summary>
         /// Goes through Unity's equality, so destroyed objects count as dead.
         /// </summary>
-        private static bool Alive(UnityEngine.Object o) { return o != null && o != (UnityEngine.Object)null; }
+        private static bool Alive(UnityEngine.Object o) { return o != null; }
         /// <summary>
         /// Only the first sprite is checked.
         /// </summary>
