@@ -15,7 +15,7 @@ namespace TerroritySmellatory
         /// <summary>
         /// 128 px at 100 pixels per unit is 1.28 units, so size 0.45 becomes scale 0.35.
         /// </summary>
-        private const float Gravity = -0.15f, Drag = 1.5f, SpriteUnits = 128f / 100f;
+        private const float Gravity = -0.15f, Drag = 1.5f, SpriteUnits = BarrierRuneGlyphs.Size / 100f;
 
         private static Sprite[] _sprites;
         private static Material _material;
