@@ -334,7 +334,7 @@ namespace TerroritySmellatory
             if (ParentId == 0) { FollowFlags = TerritoryFlags.None; Follow = TerritoryFollow.None; }
             // While some flags follow the parent, Flags keeps its low 16 bits as they are and
             // skips the dependency cleanup of CleanFlags.
-            Flags = FollowFlags == TerritoryFlags.None ? CleanFlags(Flags) : (Flags & (TerritoryFlags)0xFFFF);
+            Flags = FollowFlags == TerritoryFlags.None ? CleanFlags(Flags) : (Flags & KnownFlags);
             if (!Enum.IsDefined(typeof(PvPRule), PvP)) PvP = PvPRule.Unchanged;
             Priority = Mathf.Clamp(Priority, -1000, 1000);
             // A non-finite multiplier becomes 1, which leaves the stat alone, and 0 becomes 0.1.
