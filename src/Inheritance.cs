@@ -257,7 +257,7 @@ namespace TerroritySmellatory
             // XOR marks the bits that differ and the complement marks equal ones, kept to the low
             // 16 bits. E.g. draft adds NoRaids to fresh: NoRaids is owned and every other rule is
             // followed.
-            draft.FollowFlags = (TerritoryFlags)(~(int)(draft.Flags ^ fresh.Flags) & 0xFFFF);
+            draft.FollowFlags = ~(draft.Flags ^ fresh.Flags) & AllRules;
             var follow = TerritoryFollow.None;
             if (draft.PvP == fresh.PvP) follow |= TerritoryFollow.PvP;
             if (draft.Priority == fresh.Priority) follow |= TerritoryFollow.Priority;
