@@ -494,7 +494,7 @@ namespace TerroritySmellatory
             if (ver >= 2)
             {
                 int xc = pk.ReadInt();
-                if (xc < 0 || xc > 4096) throw new FormatException("territory " + t.Id + " claims " + xc + " parts");
+                if (xc < 0 || xc > TerritoryJson.WireMaxExtraParts) throw new FormatException("territory " + t.Id + " claims " + xc + " parts");
                 for (int i = 0; i < xc; i++)
                     t.ExtraParts.Add(new TerritoryShape((TerritoryShapeKind)pk.ReadInt(),
                         pk.ReadSingle(), pk.ReadSingle(), pk.ReadSingle(), pk.ReadSingle(), pk.ReadSingle()));
