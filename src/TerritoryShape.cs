@@ -223,22 +223,22 @@ public readonly struct TerritoryShape
         Vector3 local;
         if (s < w2)
         {
-            // north edge, sweeping the rotated x from -a to +a
+            // north edge, sweeping the rotated x from -HalfX to +HalfX
             local = new Vector3(-HalfX + s, 0f, HalfZ);
         }
         else if (s < w2 + d2)
         {
-            // east edge, sweeping the rotated z from +b to -b
+            // east edge, sweeping the rotated z from +HalfZ to -HalfZ
             local = new Vector3(HalfX, 0f, HalfZ - (s - w2));
         }
         else if (s < w2 + w2 + d2)
         {
-            // south edge, sweeping the rotated x from +a to -a
+            // south edge, sweeping the rotated x from +HalfX to -HalfX
             local = new Vector3(HalfX - (s - w2 - d2), 0f, -HalfZ);
         }
         else
         {
-            // west edge, sweeping the rotated z from -b to +b
+            // west edge, sweeping the rotated z from -HalfZ to +HalfZ
             local = new Vector3(-HalfX, 0f, -HalfZ + (s - w2 - w2 - d2));
         }
 
