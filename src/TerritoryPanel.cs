@@ -843,10 +843,10 @@ namespace TerroritySmellatory
             GUILayout.Label("Name", _key);
             // The hint goes by the name as it stood before this pass's typing, so every pass draws
             // as many controls as its Layout pass did.
-            bool unnamed = Territory.CleanName(t.Name, 48, false).Length == 0;
+            bool unnamed = Territory.CleanName(t.Name, Territory.MaxNameLength, false).Length == 0;
             // The field and CleanName both cap the name at 48 characters, and the name is cleaned
             // on every pass.
-            t.Name = Territory.CleanName(GUILayout.TextField(t.Name ?? "", 48, _field), 48, false);
+            t.Name = Territory.CleanName(GUILayout.TextField(t.Name ?? "", Territory.MaxNameLength, _field), Territory.MaxNameLength, false);
             if (unnamed)
             {
                 // An edited territory gets a blank line in place of the hint, so the rows below
@@ -1307,9 +1307,9 @@ namespace TerroritySmellatory
                 return;
             }
             // A hard cap of 128 members per territory.
-            if (t.Members.Count >= 128)
+            if (t.Members.Count >= Territory.MaxMembers)
             {
-                Note($"A territory holds at most {128} members.");
+                Note($"A territory holds at most {Territory.MaxMembers} members.");
                 return;
             }
             // The list is owned only once the add is accepted, so a refused add leaves following
@@ -1914,7 +1914,7 @@ namespace TerroritySmellatory
             // A value that follows an unknown parent shows as empty, with the hint drawn over the
             // empty field.
             string shown = mark.Unknown ? "" : (value ?? "");
-            string typed = GUILayout.TextField(shown, 160, _field, GUILayout.MinWidth(0f), GUILayout.ExpandWidth(true));
+            string typed = GUILayout.TextField(shown, Territory.MaxMessageLength, _field, GUILayout.MinWidth(0f), GUILayout.ExpandWidth(true));
             if (mark.Unknown && typed.Length == 0)
             {
                 GUI.Label(GUILayoutUtility.GetLastRect(), "follows the territory it is marked in", _fieldHint);
