@@ -1379,7 +1379,7 @@ namespace TerroritySmellatory
             DrawToolButtons(true);
             GUILayout.Label("Remove asks you to place a second time on the same territory, so a stray click cannot delete one.", _hint);
             // The second placement must come within 15 s of the first.
-            GUILayout.Label(string.Format("Combine: place inside the territory to keep, then inside another within {0:0} s - that one joins it.", 15f), _hint);
+            GUILayout.Label(string.Format("Combine: place inside the territory to keep, then inside another within {0:0} s - that one joins it.", Commands.CombineSeconds), _hint);
 
             GUILayout.Space(GiltFrameTheme.S(12f));
             GUILayout.Label("Without the hammer", _head);
@@ -1487,7 +1487,7 @@ namespace TerroritySmellatory
                 _pending = StartCombineTool;
             }
             GUI.enabled = enabled;
-            GUILayout.Label(string.Format("Place it inside the territory to keep, then inside another within {0:0} s: that one joins it.", 15f), _hint);
+            GUILayout.Label(string.Format("Place it inside the territory to keep, then inside another within {0:0} s: that one joins it.", Commands.CombineSeconds), _hint);
 
             Section("More hammer tools");
             DrawToolButtons(false);
