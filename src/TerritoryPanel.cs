@@ -109,7 +109,7 @@ namespace TerroritySmellatory
                 Flags = TerritoryFlags.BuildProtect | TerritoryFlags.AccessProtect | TerritoryFlags.StructureProtect
                     | TerritoryFlags.NoMonsterSpawns | TerritoryFlags.Announce | TerritoryFlags.ShowOnMap
                     | TerritoryFlags.ShowBorder | TerritoryFlags.RunicBarrier,
-                ParentId = -1,
+                ParentId = Territory.AutoParent,
                 FollowFlags = TerritoryFlags.BuildProtect | TerritoryFlags.AccessProtect | TerritoryFlags.HarvestProtect
                     | TerritoryFlags.StructureProtect | TerritoryFlags.NoMonsterSpawns | TerritoryFlags.NoRaids
                     | TerritoryFlags.NoSkillLoss | TerritoryFlags.Sanctuary | TerritoryFlags.Announce
@@ -236,7 +236,7 @@ namespace TerroritySmellatory
                 }
                 if (NewDraft.ParentId > 0)
                 {
-                    PutInside(NewDraft, -1);
+                    PutInside(NewDraft, Territory.AutoParent);
                 }
                 _pickerOpen = false;
                 // -1 matches no revision, so SyncWithParents runs once the next world's index is
@@ -2105,7 +2105,7 @@ namespace TerroritySmellatory
             // territory that is gone.
             if (NewDraft.ParentId > 0 && TerritoryIndex.Find(NewDraft.ParentId) == null)
             {
-                PutInside(NewDraft, -1);
+                PutInside(NewDraft, Territory.AutoParent);
                 Note("The territory it was to be marked inside has gone: it is Automatic again.");
             }
             if (NewDraft.ParentId > 0)
@@ -2217,7 +2217,7 @@ namespace TerroritySmellatory
             {
                 // Only a draft can be Automatic (-1); an existing territory is placed either at
                 // the top level or inside a chosen one.
-                PickerEntry("Automatic: inside whatever it is marked in", 0, t.ParentId < 0, null, -1);
+                PickerEntry("Automatic: inside whatever it is marked in", 0, t.ParentId < 0, null, Territory.AutoParent);
             }
             PickerEntry("Nothing (top level)", 0, t.ParentId == 0, null, 0);
             foreach (PanelMath.PickRow row in rows)
