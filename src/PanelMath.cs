@@ -339,8 +339,8 @@ namespace TerroritySmellatory
             // & binds tighter than |, so this reads (server AND NOT changed) OR (draft AND
             // changed). Example in four bits: baseline 0110, draft 0011, changed 0101, server 1100
             // gives 1000 | 0001 = 1001.
-            t.FollowFlags = (TerritoryFlags)((int)server.FollowFlags & ~(int)ruleChange | (int)(mine.FollowFlags & ruleChange));
-            t.Follow = (TerritoryFollow)((int)server.Follow & ~(int)groupChange | (int)(mine.Follow & groupChange));
+            t.FollowFlags = server.FollowFlags & ~ruleChange | mine.FollowFlags & ruleChange;
+            t.Follow = server.Follow & ~groupChange | mine.Follow & groupChange;
             // No parent left means there is nothing to follow.
             if (t.ParentId == 0) { t.FollowFlags = TerritoryFlags.None; t.Follow = TerritoryFollow.None; }
             if (mine.Name != baseline.Name) t.Name = mine.Name;
@@ -348,7 +348,7 @@ namespace TerroritySmellatory
             var flagChange = mine.Flags ^ baseline.Flags;
             // The merged bits come from two copies, so the result goes through CleanFlags, as in
             // ToggleRule.
-            t.Flags = Territory.CleanFlags((TerritoryFlags)((int)server.Flags & ~(int)flagChange | (int)(mine.Flags & flagChange)));
+            t.Flags = Territory.CleanFlags(server.Flags & ~flagChange | mine.Flags & flagChange);
             if (mine.PvP != baseline.PvP)                 t.PvP = mine.PvP;
             if (mine.Priority != baseline.Priority)       t.Priority = mine.Priority;
             if (mine.HealthRegen != baseline.HealthRegen) t.HealthRegen = mine.HealthRegen;
