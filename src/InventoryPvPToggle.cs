@@ -26,11 +26,10 @@ internal static class InventoryPvPTogglePatch
     {
         // Null means no territory is forcing a state. The radio is then left entirely to vanilla
         // and the player.
-        bool? pvp = Presence.ForcedPvP;
-        if (pvp is not { } p)
+        if (Presence.ForcedPvP is not { } pvp)
             return;
-        if (__instance.m_pvp != null && __instance.m_pvp.isOn != p)
-            __instance.m_pvp.SetIsOnWithoutNotify(p);
+        if (__instance.m_pvp != null && __instance.m_pvp.isOn != pvp)
+            __instance.m_pvp.SetIsOnWithoutNotify(pvp);
     }
 
     /// <summary>
