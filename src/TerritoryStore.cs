@@ -202,14 +202,14 @@ namespace TerroritySmellatory
                 Plugin.Log.LogInfo(string.Format("{0} of them {1} (inside another territory, following it for what they do not set).",
                     children, children == 1 ? "is a sub-territory" : "are sub-territories"));
             }
-            // A file from a newer build is enforced but kept read-only. 6 is the version this
+            // A file from a newer build is enforced but kept read-only. FileVersion is the version this
             // build writes.
             if (file.FromNewerBuild)
             {
                 Writable = false;
                 ReadOnlyReason = string.Format("{0} was written by a newer TerroritySmellatory (file version {1}; this one writes ", FilePath, file.Version)
-                    + string.Format("{0}), so its territories are enforced but nothing will be saved over it - a save would drop ", 6)
-                    + string.Format("what the newer version added. To edit it with this version anyway, set its \"version\" to {0} ", 6)
+                    + string.Format("{0}), so its territories are enforced but nothing will be saved over it - a save would drop ", TerritoryJson.FileVersion)
+                    + string.Format("what the newer version added. To edit it with this version anyway, set its \"version\" to {0} ", TerritoryJson.FileVersion)
                     + "and run 'terr_reload'.";
                 Plugin.Log.LogError(ReadOnlyReason);
             }
