@@ -227,7 +227,7 @@ namespace TerroritySmellatory
                 Print("There is no server connection.");
                 return false;
             }
-            peer.m_rpc.Invoke("TerroritySmellatory_Request", new object[] { pkg });
+            peer.m_rpc.Invoke(Protocol.RpcRequest, new object[] { pkg });
             Print($"{op} sent to the server - the answer will follow.");
             return true;
         }
