@@ -77,7 +77,7 @@ namespace TerroritySmellatory
                 var piece = new byte[n];
                 Buffer.BlockCopy(_data, Offset, piece, 0, n);
                 var p = new ZPackage();
-                p.Write(2);
+                p.Write(Protocol.Version);
                 p.Write(Id);
                 p.Write(_data.Length);
                 p.Write(Offset);
