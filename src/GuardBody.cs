@@ -230,7 +230,7 @@ internal sealed class GuardBody : MonoBehaviour
             }
 
             // A guard standing still on its post works; one standing anywhere else idles.
-            Slot s = _speed < Blend
+            Slot s = _speed < 0.15f
                 ? (_have[(int)Slot.Work] && AtPost() ? Slot.Work : Slot.Idle)
                 : _speed < 3.2f || !_have[(int)Slot.Run] ? Slot.Walk : Slot.Run;
             // Until the feet are measured only Idle plays, so the measurement reads a standing
@@ -388,9 +388,9 @@ internal sealed class GuardBody : MonoBehaviour
         if (leg.HasLast)
         {
             var curl = transform.localRotation * ((now - leg.Last) / dt);
-            // The local velocity is turned into the parent's axes. Blend doubles here as a
-            // forward-speed limit of 0.15 per second.
-            leg.Planted = curl.z < Blend && Mathf.Abs(curl.y) < 0.3f;
+            // The local velocity is turned into the parent's axes. The forward-speed limit is
+            // 0.15 per second.
+            leg.Planted = curl.z < 0.15f && Mathf.Abs(curl.y) < 0.3f;
         }
         leg.Last = now; leg.HasLast = true;
     }
