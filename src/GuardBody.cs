@@ -387,10 +387,10 @@ internal sealed class GuardBody : MonoBehaviour
         var now = transform.InverseTransformPoint(leg.Toe.position);
         if (leg.HasLast)
         {
-            var curl = transform.localRotation * ((now - leg.Last) / dt);
+            var velocity = transform.localRotation * ((now - leg.Last) / dt);
             // The local velocity is turned into the parent's axes. The forward-speed limit is
             // 0.15 per second.
-            leg.Planted = curl.z < 0.15f && Mathf.Abs(curl.y) < 0.3f;
+            leg.Planted = velocity.z < 0.15f && Mathf.Abs(velocity.y) < 0.3f;
         }
         leg.Last = now; leg.HasLast = true;
     }
