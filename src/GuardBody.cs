@@ -239,16 +239,14 @@ internal sealed class GuardBody : MonoBehaviour
 
             if (_have[(int)Slot.Walk])
             {
-                var v = ValheimMotion;
                 // A playback rate of 1 matches 2 m/s on Valheim's walk, or 0.77 m/s on the kind's
                 // own, times the stride scale. On the kind's own walk, 3 m/s would give 3.9, held
                 // to 2.4.
-                _players[(int)Slot.Walk].SetSpeed(Mathf.Clamp(_speed / ((v ? ValheimWalkMps : WalkStride) * _strideScale), 0.5f, 2.4f));
+                _players[(int)Slot.Walk].SetSpeed(Mathf.Clamp(_speed / ((ValheimMotion ? ValheimWalkMps : WalkStride) * _strideScale), 0.5f, 2.4f));
             }
             if (_have[(int)Slot.Run])
             {
-                var v = ValheimMotion;
-                _players[(int)Slot.Run].SetSpeed(Mathf.Clamp(_speed / (v ? ValheimRunMps * _strideScale : 5f), 0.6f, 1.5f));
+                _players[(int)Slot.Run].SetSpeed(Mathf.Clamp(_speed / (ValheimMotion ? ValheimRunMps * _strideScale : 5f), 0.6f, 1.5f));
             }
 
             // Weights ease with a 0.075 s time constant, about 19% per frame at 60 fps.
@@ -256,7 +254,7 @@ internal sealed class GuardBody : MonoBehaviour
             for (int i = 0; i < (int)Slot.Count; i++)
             {
                 // A one-shot takes all the weight from locomotion while it plays.
-                var want = (int)_shot >= 0 ? (i == (int)_shot ? 1f : 0f) : (i == (int)s ? 1f : 0f);
+                var want = _shot >= 0 ? (i == (int)_shot ? 1f : 0f) : (i == (int)s ? 1f : 0f);
                 _weights[i] = Mathf.Lerp(_weights[i], want, k);
             }
             Apply();
