@@ -22,8 +22,7 @@ namespace TerroritySmellatory
         private const float GripIn    = 0.03f;
 
         // Where the carrying wrist is put, from his shoulder in his own frame: down, ahead
-        // and out to his right. `CarryOut` is also the fraction of the shaft's span that
-        // makes up each end band when its line is measured.
+        // and out to his right.
         private const float CarryDrop  = 0.47f;
         private const float CarryAhead = 0.1f;
         private const float CarryOut   = 0.08f;
@@ -322,7 +321,7 @@ namespace TerroritySmellatory
                 {
                     lo = float.MaxValue; hi = float.MinValue;
                     foreach (var v in verts) { float t = Vector3.Dot(v, arm); lo = Mathf.Min(lo, t); hi = Mathf.Max(hi, t); }
-                    float band = (hi - lo) * CarryOut;
+                    float band = (hi - lo) * 0.08f;
 
                     Vector3 nearMean = Vector3.zero, farMean = Vector3.zero;
                     int nearN = 0, farN = 0;
@@ -423,7 +422,7 @@ namespace TerroritySmellatory
             if (_carry > 0.001f)
             {
                 // The elbow is drawn down, back and out to his right.
-                var pole = _right.Upper.position - _root.up * LeftGap - _root.forward * 0.45f + _root.right * 0.25f;
+                var pole = _right.Upper.position - _root.up * 0.3f - _root.forward * 0.45f + _root.right * 0.25f;
                 // The right arm must be posed before the left, whose target is read from the right
                 // hand where this leaves it.
                 Pose(_right, CarryWrist(), CarryHand(), pole, (_carry));
@@ -446,7 +445,7 @@ namespace TerroritySmellatory
                 // and scaled with the hand.
                 var wristPoint = wristTarget - grip * (_left.Centre * _left.Hand.lossyScale.x);
 
-                var elbowPole = _left.Upper.position - _root.up * LeftGap - _root.right * 0.4f - _root.forward * 0.1f;
+                var elbowPole = _left.Upper.position - _root.up * 0.3f - _root.right * 0.4f - _root.forward * 0.1f;
                 Pose(_left, wristPoint, grip, elbowPole, (_strike));
             }
         }
