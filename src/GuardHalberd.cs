@@ -416,7 +416,7 @@ namespace TerroritySmellatory
 
             // The grip slides towards StrikeGrip with the strike even when the right arm is not
             // posed.
-            Place(Mathf.Lerp(_carryGrip, StrikeGrip, (_strike)));
+            Place(Mathf.Lerp(_carryGrip, StrikeGrip, _strike));
 
             // Below this the arm is left wholly to the animation.
             if (_carry > 0.001f)
@@ -425,7 +425,7 @@ namespace TerroritySmellatory
                 var pole = _right.Upper.position - _root.up * 0.3f - _root.forward * 0.45f + _root.right * 0.25f;
                 // The right arm must be posed before the left, whose target is read from the right
                 // hand where this leaves it.
-                Pose(_right, CarryWrist(), CarryHand(), pole, (_carry));
+                Pose(_right, CarryWrist(), CarryHand(), pole, _carry);
             }
             if (_strike > 0.001f)
             {
@@ -446,7 +446,7 @@ namespace TerroritySmellatory
                 var wristPoint = wristTarget - grip * (_left.Centre * _left.Hand.lossyScale.x);
 
                 var elbowPole = _left.Upper.position - _root.up * 0.3f - _root.right * 0.4f - _root.forward * 0.1f;
-                Pose(_left, wristPoint, grip, elbowPole, (_strike));
+                Pose(_left, wristPoint, grip, elbowPole, _strike);
             }
         }
 
@@ -465,9 +465,9 @@ namespace TerroritySmellatory
 
             if (weight < 0.999f)
             {
-                g.Upper.localRotation = Quaternion.Slerp(uppers, g.Upper.localRotation, (weight));
-                g.Lower.localRotation = Quaternion.Slerp(lowers, g.Lower.localRotation, (weight));
-                g.Hand.localRotation  = Quaternion.Slerp(paws,   g.Hand.localRotation,  (weight));
+                g.Upper.localRotation = Quaternion.Slerp(uppers, g.Upper.localRotation, weight);
+                g.Lower.localRotation = Quaternion.Slerp(lowers, g.Lower.localRotation, weight);
+                g.Hand.localRotation  = Quaternion.Slerp(paws,   g.Hand.localRotation,  weight);
             }
         }
 
