@@ -174,10 +174,10 @@ namespace TerroritySmellatory
                 // picks the corner (+x, −y, +z).
                 var toLocal = holder.worldToLocalMatrix * r.transform.localToWorldMatrix;
                 var c = m.bounds.center;
-                var x = m.bounds.extents;
+                var extents = m.bounds.extents;
                 for (int i = 0; i < 8; i++)
                 {
-                    var corner = toLocal.MultiplyPoint3x4(c + Vector3.Scale(x, new Vector3(
+                    var corner = toLocal.MultiplyPoint3x4(c + Vector3.Scale(extents, new Vector3(
                         (i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
                     // The first corner seeds the box, because a default Bounds would also take in
                     // the origin.
@@ -493,8 +493,8 @@ namespace TerroritySmellatory
                 float cur  = Vector3.Angle(shoulder - elbow, wrist - elbow);
                 // This is the law of cosines for the elbow's inner angle. For example, l1 0.3, l2
                 // 0.25 and want 0.4 give cos −0.05, about 92.9°.
-                float want2 = Mathf.Acos(Mathf.Clamp((l1 * l1 + l2 * l2 - want * want) / (2f * l1 * l2), -1f, 1f)) * Mathf.Rad2Deg;
-                lower.rotation = Quaternion.AngleAxis(want2 - cur, plane.normalized) * lower.rotation;
+                float wantAngle = Mathf.Acos(Mathf.Clamp((l1 * l1 + l2 * l2 - want * want) / (2f * l1 * l2), -1f, 1f)) * Mathf.Rad2Deg;
+                lower.rotation = Quaternion.AngleAxis(wantAngle - cur, plane.normalized) * lower.rotation;
             }
 
             // This reads the hand's position after the elbow has bent, so the swing aims the bent
