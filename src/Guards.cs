@@ -623,7 +623,7 @@ namespace TerroritySmellatory
             _near.Clear();
             // One zone per 64 m of radius, from 1 to 7. A 100 m radius searches 2 zones around the
             // caller, and the distance check below trims the result to the true radius.
-            int zones = Mathf.Clamp(Mathf.CeilToInt(radius / 64f), 1, 7);
+            int zones = Mathf.Clamp(Mathf.CeilToInt(radius / ZoneSystem.c_ZoneSize), 1, 7);
             ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(at),
                                               new SimulationDistance(zones, 0, true), _near, null);
             ZDO best = null;
