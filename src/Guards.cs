@@ -263,8 +263,8 @@ namespace TerroritySmellatory
             {
                 if (z == null || !z.IsValid()) continue;
                 int t = z.GetInt("TS_GuardTerritory", 0);
-                int po = z.GetInt("TS_GuardPost", -1);
-                long key = PostKey(t, po);
+                int post = z.GetInt("TS_GuardPost", -1);
+                long key = PostKey(t, post);
                 // Guards without a recorded spot are judged by where they stand now.
                 Vector3 at = z.GetVec3("TS_GuardAt", z.GetPosition());
 
