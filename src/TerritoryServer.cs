@@ -163,7 +163,7 @@ namespace TerroritySmellatory
                 {
                     // Small enough for a single message.
                     state.Outgoing = null;
-                    peer.m_rpc.Invoke("TerroritySmellatory_Snapshot", whole);
+                    peer.m_rpc.Invoke(Protocol.RpcSnapshot, whole);
                     Plugin.Debug($"sent {list.Count} territories (rev {_revision}, admin {admin}, {bytes.Length} bytes) to {peer.m_playerName}");
                 }
                 else
@@ -236,7 +236,7 @@ namespace TerroritySmellatory
                     }
 
                     SnapshotParts.Sender send = st.Outgoing;
-                    peer.m_rpc.Invoke("TerroritySmellatory_SnapshotPart", send.Next(Protocol.PartBytes));
+                    peer.m_rpc.Invoke(Protocol.RpcSnapshotPart, send.Next(Protocol.PartBytes));
                     // Each piece that goes out restarts the clock, so the timeout measures time
                     // without progress rather than the length of the whole transfer.
                     st.OutgoingAt = now;
@@ -809,7 +809,7 @@ namespace TerroritySmellatory
                 return;
             }
             // A peer without an RPC gets no reply, and a failed reply is only logged.
-            try { peer.m_rpc?.Invoke("TerroritySmellatory_Result", Protocol.WriteResult(requestId, ok, message, territoryId)); }
+            try { peer.m_rpc?.Invoke(Protocol.RpcResult, Protocol.WriteResult(requestId, ok, message, territoryId)); }
             catch (Exception e) { Plugin.Log.LogWarning($"Could not reply to {peer.m_playerName}: {e.Message}"); }
         }
 
