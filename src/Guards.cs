@@ -14,8 +14,8 @@ namespace TerroritySmellatory
     {
         internal const string PostedPrefab = "TS_TerritoryGuard";
         internal const string CalledPrefab = "TS_TerritoryGuardCalled";
-        internal static readonly int PostedHash = "TS_TerritoryGuard".GetStableHashCode();
-        internal static readonly int CalledHash = "TS_TerritoryGuardCalled".GetStableHashCode();
+        internal static readonly int PostedHash = PostedPrefab.GetStableHashCode();
+        internal static readonly int CalledHash = CalledPrefab.GetStableHashCode();
         private const string DonorPrefab = "Dverger";
 
         private static GameObject _box;
@@ -262,11 +262,11 @@ namespace TerroritySmellatory
             foreach (ZDO z in existing)
             {
                 if (z == null || !z.IsValid()) continue;
-                int t = z.GetInt("TS_GuardTerritory", 0);
-                int post = z.GetInt("TS_GuardPost", -1);
+                int t = z.GetInt(TerritoryGuard.TerritoryKey, 0);
+                int post = z.GetInt(TerritoryGuard.PostKey, -1);
                 long key = PostKey(t, post);
                 // Guards without a recorded spot are judged by where they stand now.
-                Vector3 at = z.GetVec3("TS_GuardAt", z.GetPosition());
+                Vector3 at = z.GetVec3(TerritoryGuard.AtKey, z.GetPosition());
 
                 // have.Add lets only the first guard claim a post. A second ZDO on the same key is
                 // removed as a duplicate. A guard whose recorded spot no longer matches the post's
@@ -400,12 +400,12 @@ namespace TerroritySmellatory
             GuardMath.LookFor(t.Id, p.Index, out bool female, out string name);
             return Author(PostedPrefab, pos, p.Yaw, persistent: true, z =>
             {
-                z.Set("TS_GuardTerritory", t.Id);
-                z.Set("TS_GuardPost", p.Index);
-                z.Set("TS_GuardAt", pos);
-                z.Set("TS_GuardYaw", p.Yaw);
-                z.Set("TS_GuardName", name);
-                z.Set("TS_GuardFemale", female);
+                z.Set(TerritoryGuard.TerritoryKey, t.Id);
+                z.Set(TerritoryGuard.PostKey, p.Index);
+                z.Set(TerritoryGuard.AtKey, pos);
+                z.Set(TerritoryGuard.YawKey, p.Yaw);
+                z.Set(TerritoryGuard.NameKey, name);
+                z.Set(TerritoryGuard.FemaleKey, female);
                 // Where she was set down.
                 z.Set(ZDOVars.s_spawnPoint, pos);
             });
@@ -463,7 +463,7 @@ namespace TerroritySmellatory
             if (ZNet.instance.IsServer()) { Show(OnCall(ZDOMan.GetSessionID(), me.transform.position, id)); return; }
             ZNetPeer peer = ZNet.instance.GetServerPeer();
             if (peer == null || peer.m_rpc == null) return;
-            peer.m_rpc.Invoke("TerroritySmellatory_GuardCall", id);
+            peer.m_rpc.Invoke(Protocol.RpcGuardCall, id);
         }
 
         // The nearest alert enemy of a monster faction - an idle creature is not a threat.
@@ -520,7 +520,7 @@ namespace TerroritySmellatory
                 Vector3 at = caller != null ? caller.GetPosition() : peer.GetRefPos();
                 string notice = OnCall(peer.m_uid, at, target);
                 if (!string.IsNullOrEmpty(notice) && peer.m_rpc != null)
-                    peer.m_rpc.Invoke("TerroritySmellatory_GuardNotice", notice);
+                    peer.m_rpc.Invoke(Protocol.RpcGuardNotice, notice);
             }
             catch (System.Exception e)
             {
@@ -561,8 +561,8 @@ namespace TerroritySmellatory
             if (guard != null)
             {
                 // Routed to whichever machine owns the guard's ZDO.
-                ZRoutedRpc.instance.InvokeRoutedRPC(guard.GetOwner(), guard.m_uid, "TerroritySmellatory_GuardGo", target);
-                Plugin.Debug($"[guards] '{t.DisplayName}': peer {caller} called; {guard.GetString("TS_GuardName", "a guard")} sent against {target}");
+                ZRoutedRpc.instance.InvokeRoutedRPC(guard.GetOwner(), guard.m_uid, TerritoryGuard.GoRpc, target);
+                Plugin.Debug($"[guards] '{t.DisplayName}': peer {caller} called; {guard.GetString(TerritoryGuard.NameKey, "a guard")} sent against {target}");
                 return "A guard answers your call.";
             }
 
@@ -579,12 +579,12 @@ namespace TerroritySmellatory
             GuardMath.LookFor((uint)(now * 1000f), out bool female, out string name);
             ZDO made = Author(CalledPrefab, pos, yaw, persistent: false, z =>
             {
-                z.Set("TS_GuardTerritory", t.Id);
-                z.Set("TS_GuardPost", -1);
-                z.Set("TS_GuardName", name);
-                z.Set("TS_GuardFemale", female);
-                z.Set("TS_GuardTemp", true);
-                z.Set("TS_GuardTarget", target);
+                z.Set(TerritoryGuard.TerritoryKey, t.Id);
+                z.Set(TerritoryGuard.PostKey, -1);
+                z.Set(TerritoryGuard.NameKey, name);
+                z.Set(TerritoryGuard.FemaleKey, female);
+                z.Set(TerritoryGuard.TempKey, true);
+                z.Set(TerritoryGuard.TargetKey, target);
                 // Where she was set down.
                 z.Set(ZDOVars.s_spawnPoint, pos);
             });
@@ -633,7 +633,7 @@ namespace TerroritySmellatory
                 // Posted and temporary guards both count, so an earlier temporary guard of this
                 // territory can be sent.
                 if (z == null || !IsGuardPrefab(z.GetPrefab())) continue;
-                if (z.GetInt("TS_GuardTerritory", 0) != territory) continue;
+                if (z.GetInt(TerritoryGuard.TerritoryKey, 0) != territory) continue;
                 float d = Vector3.Distance(z.GetPosition(), at);
                 if (d > bestD) continue;
                 best = z; bestD = d;
