@@ -482,7 +482,7 @@ internal sealed class GuardBody : MonoBehaviour
         // The stride is scaled by how high this kind's hips stand against the guard's own.
         var hips = GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "Hips");
         // This asset keeps a stride scale of 1.
-        if (hips != null && _asset != "guard_v2")
+        if (hips != null && _asset != GuardBodies.MaleBody)
         {
             var mine = root.InverseTransformPoint(hips.position).y;
             // Hips at 1.26 give a stride scale of 1.2. Hips at 0.63 would give 0.6, which is held

@@ -122,7 +122,7 @@ namespace TerroritySmellatory
                 return null;
             }
 
-            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("AtgeirIron") : null;
+            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(GuardWeapon.ItemName) : null;
             Transform attach = null;
             Transform equip  = null;
             if (prefab != null)
