@@ -9,7 +9,7 @@ using UnityEngine;
 namespace TerroritySmellatory
 {
     [BepInPlugin(Guid, Name, "0.5.2")]
-    [BepInDependency("infinity_hammer", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(InfinityHammerBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "weldevex.terroritysmellatory";

@@ -70,9 +70,9 @@ namespace TerroritySmellatory
         /// use the same string. CurrentVersion is what this side reports. A peer reporting less
         /// than MinimumRequiredVersion is refused while the mod is required.
         /// </summary>
-        internal static readonly ConfigSync Sync = new ConfigSync("weldevex.terroritysmellatory")
+        internal static readonly ConfigSync Sync = new ConfigSync(Plugin.Guid)
         {
-            DisplayName = "TerroritySmellatory",
+            DisplayName = Plugin.Name,
             CurrentVersion = "0.5.2",
             MinimumRequiredVersion = "0.5.0",
             ModRequired = true
@@ -152,7 +152,7 @@ namespace TerroritySmellatory
             Sync.AddConfigEntry(AutoClosePlayerClearance);
 
             AutoCloseExcludedPrefabs = cfg.Bind("1 - Server", "AutoCloseExcludedPrefabs",
-                "piece_drawbridge,piece_drawbridge_log,Morkhalla_Drawbridge,wood_window",
+                DoorMath.DefaultExcluded,
                 "Comma-separated door prefab names that are never closed by themselves. Drawbridges are left out by default "
                 + "because raising one under a player halfway across is worse than leaving it down, and window shutters "
                 + "because nobody wants their light shut off. Case-insensitive. Key doors and one-way dungeon doors are "
