@@ -1888,7 +1888,7 @@ namespace TerroritySmellatory
                 value -= step;
             }
             // A value that follows an unknown parent reads "follows" instead of a number.
-            GUILayout.Label(mark.Unknown ? "follows" : value.ToString(format, CultureInfo.InvariantCulture), _number, GUILayout.Width(ValueW));
+            GUILayout.Label(mark.Unknown ? PanelMath.MarkFollows : value.ToString(format, CultureInfo.InvariantCulture), _number, GUILayout.Width(ValueW));
             if (GUILayout.Button("+", _btn, GUILayout.Width(NudgeW)))
             {
                 Touch(mark);
@@ -2020,14 +2020,14 @@ namespace TerroritySmellatory
             {
                 // This button's click is ignored: it only shows, in button form, that the value
                 // follows.
-                GUILayout.Button("follows", _markFollows, GUILayout.Width(MarkW));
+                GUILayout.Button(PanelMath.MarkFollows, _markFollows, GUILayout.Width(MarkW));
             }
             else
             {
                 GUI.enabled = CanPull(m.T);
                 bool clicked = confirmKey == null
-                    ? GUILayout.Button("own", _markOwn, GUILayout.Width(MarkW))
-                    : ConfirmButton(confirmKey, "own", "sure?", _markOwn, _markOwn, GUILayout.Width(MarkW));
+                    ? GUILayout.Button(PanelMath.MarkOwn, _markOwn, GUILayout.Width(MarkW))
+                    : ConfirmButton(confirmKey, PanelMath.MarkOwn, "sure?", _markOwn, _markOwn, GUILayout.Width(MarkW));
                 if (clicked)
                 {
                     Mark pull = m;
@@ -2051,7 +2051,7 @@ namespace TerroritySmellatory
         {
             if (mark.Unknown)
             {
-                return GUILayout.Button("follows", _btnTight, GUILayout.Width(FlagW));
+                return GUILayout.Button(PanelMath.MarkFollows, _btnTight, GUILayout.Width(FlagW));
             }
             return GUILayout.Button(on ? "ON" : "off", on ? _btnOn : _btn, GUILayout.Width(FlagW));
         }
@@ -2416,7 +2416,7 @@ namespace TerroritySmellatory
 
             // Wide enough for "follows", "own" and "sure?", so the cell does not resize when its
             // face changes.
-            MarkW = Mathf.Ceil(Mathf.Max(GiltFrameTheme.S(52f), 2f + Mathf.Max(FaceW(_markFollows, "follows"), Mathf.Max(FaceW(_markOwn, "own"), FaceW(_markOwn, "sure?")))));
+            MarkW = Mathf.Ceil(Mathf.Max(GiltFrameTheme.S(52f), 2f + Mathf.Max(FaceW(_markFollows, PanelMath.MarkFollows), Mathf.Max(FaceW(_markOwn, PanelMath.MarkOwn), FaceW(_markOwn, "sure?")))));
             // Wide enough for both faces, so the button keeps its width when Change becomes Close.
             ChangeW = Mathf.Ceil(Mathf.Max(GiltFrameTheme.S(64f), 2f + Mathf.Max(FaceW(_btn, "Change"), FaceW(_btn, "Close"))));
             _pvpMins = new[] { FaceW(_btnTight, PvPChoose), FaceW(_btnTight, PvPOff), FaceW(_btnTight, PvPOn) };
