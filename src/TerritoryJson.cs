@@ -9,7 +9,7 @@ using UnityEngine;
 namespace TerroritySmellatory
 {
     /// <summary>
-    /// The text the Territories tool puts on disk and takes back off it (issue #28): a nested tree of
+    /// The text the Territories tool puts on disk and takes back off it: a nested tree of
     /// objects and lists, as ordinary JSON, so it can be read by eye, compared, and written by another
     /// program.  Pure; the file I/O is done elsewhere.
     ///
@@ -636,7 +636,7 @@ namespace TerroritySmellatory
         }
 
         /// <summary>
-        /// Issue #28: a sample file written and read back with this build's writer and reader; the empty
+        /// A sample file written and read back with this build's writer and reader; the empty
         /// string where they agree at every point checked, or the place that did not agree, in words.
         /// </summary>
         internal static string RoundTripProblem()
@@ -683,7 +683,7 @@ namespace TerroritySmellatory
             territory.ExtraParts.Add(new TerritoryShape(TerritoryShapeKind.Circle, 0.1f, -0.3f, 25.123f, 25.123f, 0f));
 
             // A sub-territory built into the territory above, following some things and setting others
-            // itself (issue #27).
+            // itself.
             Territory built = new Territory
             {
                 Id = 8,
