@@ -61,8 +61,6 @@ namespace TerroritySmellatory
 
         // ---- geometry and animation -----------------------------------------
 
-        internal const float Skirt = 0.6f;
-
         internal const float RuneLifetime = 1.5f;
 
         // ---- hex cells ----------------------------------------------------
